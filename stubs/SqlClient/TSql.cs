@@ -1,0 +1,311 @@
+// Part of the SQL Server stand-in: rewrites the T-SQL forms that the tools send into SQLite's
+// dialect, runs the statements, and turns SQLite's values into the .NET types of the columns'
+// declared SQL Server types.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using Microsoft.Data.Sqlite;
+
+namespace System.Data.SqlClient
+{
+    internal static class TSql
+    {
+        internal enum Kind { Word, Ident, Str, Num, Var, Op, Raw }
+
+        internal sealed class Token
+        {
+            public Kind K;
+            public string Text;
+            public Token(Kind k, string text) { K = k; Text = text; }
+            public bool Is(string word) => (K == Kind.Word || K == Kind.Op) && Text.Equals(word, StringComparison.OrdinalIgnoreCase);
+            public bool IsName => K == Kind.Word || K == Kind.Ident;
+            public override string ToString() => K == Kind.Ident ? "\"" + Text.Replace("\"", "\"\"") + "\"" : Text;
+        }
+
+        const string Now = "strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')";
+        internal const string DateFormat = "yyyy-MM-dd HH:mm:ss.fff";
+
+        internal static List<Token> Tokenize(string sql)
+        {
+            var tokens = new List<Token>();
+            int i = 0;
+            while (i < sql.Length)
+            {
+                char c = sql[i];
+                int start = i;
+                if (char.IsWhiteSpace(c)) { i++; continue; }
+                if (c == '-' && At(sql, i + 1) == '-') { while (i < sql.Length && sql[i] != '\n') i++; continue; }
+                if (c == '/' && At(sql, i + 1) == '*') { i = sql.IndexOf("*/", i + 2, StringComparison.Ordinal); i = i < 0 ? sql.Length : i + 2; continue; }
+                if ((c == 'N' || c == 'n') && At(sql, i + 1) == '\'') { i++; continue; }
+                if (c == '\'')
+                {
+                    i++;
+                    while (i < sql.Length && !(sql[i] == '\'' && At(sql, i + 1) != '\'')) i += sql[i] == '\'' ? 2 : 1;
+                    tokens.Add(new Token(Kind.Str, sql.Substring(start, Math.Min(i + 1, sql.Length) - start)));
+                    i++;
+                }
+                else if (c == '[' || c == '"')
+                {
+                    int end = sql.IndexOf(c == '[' ? ']' : '"', i + 1);
+                    tokens.Add(new Token(Kind.Ident, sql.Substring(i + 1, end - i - 1)));
+                    i = end + 1;
+                }
+                else if (char.IsLetter(c) || c == '_' || c == '#' || c == '@')
+                {
+                    while (i < sql.Length && (char.IsLetterOrDigit(sql[i]) || sql[i] == '_' || sql[i] == '#' || sql[i] == '@' || sql[i] == '$')) i++;
+                    tokens.Add(new Token(c == '@' ? Kind.Var : Kind.Word, sql.Substring(start, i - start)));
+                }
+                else if (char.IsDigit(c))
+                {
+                    while (i < sql.Length && (char.IsDigit(sql[i]) || sql[i] == '.')) i++;
+                    tokens.Add(new Token(Kind.Num, sql.Substring(start, i - start)));
+                }
+                else
+                {
+                    string two = i + 1 < sql.Length ? sql.Substring(i, 2) : "";
+                    int len = two == "<>" || two == "<=" || two == ">=" || two == "!=" || two == "||" ? 2 : 1;
+                    tokens.Add(new Token(Kind.Op, sql.Substring(i, len)));
+                    i += len;
+                }
+            }
+            return tokens;
+        }
+
+        static char At(string s, int i) => i < s.Length ? s[i] : '\0';
+
+        static string Unquote(string name) => name.Trim().Trim('[', ']', '"');
+
+        /// <summary>Splits a batch into its statements, each rewritten for SQLite.</summary>
+        internal static List<List<Token>> Translate(SqlConnection connection, string sql)
+        {
+            var statements = new List<List<Token>>();
+            var current = new List<Token>();
+            int depth = 0;
+            foreach (Token t in Tokenize(sql))
+            {
+                if (t.Is("(")) depth++;
+                if (t.Is(")")) depth--;
+                if (t.Is(";") && depth == 0)
+                {
+                    if (current.Count > 0) statements.Add(current);
+                    current = new List<Token>();
+                }
+                else current.Add(t);
+            }
+            if (current.Count > 0) statements.Add(current);
+            foreach (var s in statements) Rewrite(connection, s);
+            return statements;
+        }
+
+        static void Rewrite(SqlConnection connection, List<Token> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                // db.dbo.name, db..name and [db].[dbo].[name]; dbo.name; INFORMATION_SCHEMA.columns.
+                if (t[i].IsName && Next(t, i + 1, ".") && (Next(t, i + 2, ".") || (i + 3 < t.Count && t[i + 2].IsName && t[i + 3].Is("."))))
+                {
+                    int nameAt = Next(t, i + 2, ".") ? i + 3 : i + 4;
+                    string owner = nameAt == i + 4 ? t[i + 2].Text : "dbo";
+                    if (nameAt < t.Count && t[nameAt].IsName)
+                    {
+                        Token name = t[nameAt];
+                        string schema = connection.SchemaOf(t[i].Text);
+                        t.RemoveRange(i, nameAt - i + 1);
+                        t.InsertRange(i, QualifiedName(schema, owner, name));
+                        continue;
+                    }
+                }
+                if (t[i].IsName && Next(t, i + 1, ".") && i + 2 < t.Count && t[i + 2].IsName
+                    && (t[i].Text.Equals("dbo", StringComparison.OrdinalIgnoreCase) || t[i].Text.Equals("INFORMATION_SCHEMA", StringComparison.OrdinalIgnoreCase))
+                    && !(i > 0 && t[i - 1].Is(".")))
+                {
+                    Token name = t[i + 2];
+                    string owner = t[i].Text;
+                    t.RemoveRange(i, 3);
+                    t.InsertRange(i, QualifiedName("main", owner, name));
+                    continue;
+                }
+                Token tok = t[i];
+                if (tok.Is("object_id") && Next(t, i + 1, "(") && i + 3 < t.Count && t[i + 2].K == Kind.Str && t[i + 3].Is(")"))
+                {
+                    string[] parts = t[i + 2].Text.Trim('\'').Split('.');
+                    string schema = parts.Length >= 3 ? connection.SchemaOf(Unquote(parts[0])) : "main";
+                    string table = Unquote(parts[^1]).Replace("'", "''");
+                    t.RemoveRange(i, 4);
+                    t.Insert(i, new Token(Kind.Raw, $"(select 1 from {schema}.sqlite_master where type in ('table', 'view') and name = '{table}' collate nocase)"));
+                }
+                else if (tok.Is("current_timestamp"))
+                    t[i] = new Token(Kind.Raw, Now);
+                else if (tok.Is("getdate") && Next(t, i + 1, "(") && Next(t, i + 2, ")"))
+                {
+                    t.RemoveRange(i, 3);
+                    t.Insert(i, new Token(Kind.Raw, Now));
+                }
+                else if (tok.Is("clustered") || tok.Is("nonclustered"))
+                    t.RemoveAt(i--);
+                else if (tok.Is("constraint") && i + 2 < t.Count && t[i + 2].Is("default"))
+                    t.RemoveRange(i--, 2);
+                else if ((tok.Is("varchar") || tok.Is("nvarchar") || tok.Is("varbinary")) && Next(t, i + 1, "(") && i + 3 < t.Count && t[i + 2].Is("max"))
+                    t.RemoveRange(i + 1, 3);
+                else if (tok.Is("select") && Top(t, i))
+                    continue;
+                else if (tok.K == Kind.Var)
+                    tok.Text = tok.Text.ToLowerInvariant();
+            }
+        }
+
+        static bool Next(List<Token> t, int i, string op) => i < t.Count && t[i].Is(op);
+
+        static IEnumerable<Token> QualifiedName(string schema, string owner, Token name)
+        {
+            if (owner.Equals("INFORMATION_SCHEMA", StringComparison.OrdinalIgnoreCase) && name.Text.Equals("columns", StringComparison.OrdinalIgnoreCase))
+            {
+                string plain = schema.Trim('"');
+                return new[] { new Token(Kind.Raw, $"(select m.name as TABLE_NAME, p.name as COLUMN_NAME, p.type as DATA_TYPE from {schema}.sqlite_master m join pragma_table_info(m.name, '{plain}') p where m.type = 'table')") };
+            }
+            return new[] { new Token(Kind.Raw, schema), new Token(Kind.Op, "."), name };
+        }
+
+        /// <summary>SELECT [DISTINCT] TOP n / TOP(n): the limit moves to the end of that select.</summary>
+        static bool Top(List<Token> t, int select)
+        {
+            int at = select + 1;
+            if (at < t.Count && (t[at].Is("distinct") || t[at].Is("all"))) at++;
+            if (at >= t.Count || !t[at].Is("top")) return false;
+            int end = at + 2;
+            if (t[at + 1].Is("("))
+            {
+                end = Close(t, at + 1) + 1;
+            }
+            var limit = t.GetRange(at + 1, end - at - 1);
+            t.RemoveRange(at, end - at);
+            int depth = 0, i = select;
+            for (; i < t.Count; i++)
+            {
+                if (t[i].Is("(")) depth++;
+                if (t[i].Is(")") && --depth < 0) break;
+            }
+            t.Insert(i, new Token(Kind.Word, "limit"));
+            t.InsertRange(i + 1, limit);
+            return false;
+        }
+
+        static int Close(List<Token> t, int open)
+        {
+            int depth = 0;
+            for (int i = open; i < t.Count; i++)
+            {
+                if (t[i].Is("(")) depth++;
+                if (t[i].Is(")") && --depth == 0) return i;
+            }
+            return t.Count - 1;
+        }
+
+        internal static string Render(List<Token> tokens)
+        {
+            var sql = new StringBuilder();
+            for (int i = 0; i < tokens.Count; i++)
+            {
+                Token t = tokens[i];
+                bool tight = i == 0 || t.Is(")") || t.Is(",") || t.Is(".") || tokens[i - 1].Is("(") || tokens[i - 1].Is(".")
+                    || (t.Is("(") && tokens[i - 1].K == Kind.Word);
+                sql.Append(tight ? "" : " ").Append(t);
+            }
+            return sql.ToString();
+        }
+
+        /// <summary>Runs each statement of the batch; onResult sees every statement that gives rows.</summary>
+        internal static int Execute(SqlConnection connection, string sql, SqlParameterCollection parameters, Action<SqliteDataReader> onResult)
+        {
+            var values = new Dictionary<string, object>();
+            foreach (SqlParameter p in parameters)
+            {
+                string key = "@" + p.ParameterName.TrimStart('@').ToLowerInvariant();
+                if (!values.ContainsKey(key)) values[key] = ToSqlite(p.Value);
+            }
+            int changes = 0;
+            foreach (var statement in Translate(connection, sql))
+                changes += Run(connection, Render(statement), values, onResult);
+            return changes;
+        }
+
+        static int Run(SqlConnection connection, string sql, Dictionary<string, object> values, Action<SqliteDataReader> onResult)
+        {
+            using (var cmd = connection.Inner.CreateCommand())
+            {
+                cmd.CommandText = sql;
+                cmd.Transaction = connection.ActiveTransaction?.Inner;
+                foreach (var v in values) cmd.Parameters.AddWithValue(v.Key, v.Value);
+                using (var reader = cmd.ExecuteReader())
+                {
+                    if (reader.FieldCount > 0) onResult?.Invoke(reader);
+                    while (reader.NextResult()) { }
+                    return Math.Max(reader.RecordsAffected, 0);
+                }
+            }
+        }
+
+        static object ToSqlite(object value)
+        {
+            switch (value)
+            {
+                case null: return DBNull.Value;
+                case DateTime d: return d.ToString(DateFormat, CultureInfo.InvariantCulture);
+                case bool b: return b ? 1 : 0;
+                case Guid g: return g.ToString().ToUpperInvariant();
+                case Enum e: return Convert.ToInt64(e);
+                default: return value;
+            }
+        }
+
+        internal static void RegisterFunctions(SqliteConnection connection)
+        {
+        }
+
+        /// <summary>The .NET type of a declared SQL Server column type; null when it follows the value.</summary>
+        internal static Type DeclaredType(string declared)
+        {
+            if (string.IsNullOrEmpty(declared)) return null;
+            string name = declared.ToLowerInvariant();
+            int paren = name.IndexOf('(');
+            if (paren >= 0) name = name.Substring(0, paren);
+            switch (name.Trim())
+            {
+                case "int": return typeof(int);
+                case "bigint": return typeof(long);
+                case "smallint": return typeof(short);
+                case "tinyint": return typeof(byte);
+                case "bit": return typeof(bool);
+                case "datetime": case "datetime2": case "date": case "smalldatetime": return typeof(DateTime);
+                case "uniqueidentifier": return typeof(Guid);
+                case "float": return typeof(double);
+                case "char": case "varchar": case "nchar": case "nvarchar": case "ntext": return typeof(string);
+                default: return null;
+            }
+        }
+
+        internal static object ToClr(object value, string declared)
+        {
+            if (value == null || value == DBNull.Value) return DBNull.Value;
+            Type type = DeclaredType(declared);
+            if (type == null)
+                return value is long l && l >= int.MinValue && l <= int.MaxValue ? (int)l : value;
+            if (type == typeof(DateTime)) return ToDateTime(value);
+            if (type == typeof(bool)) return value is string s ? s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) : Convert.ToInt64(value) != 0;
+            if (type == typeof(Guid)) return value is byte[] b ? new Guid(b) : Guid.Parse(value.ToString());
+            return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+        }
+
+        static readonly string[] DateFormats = { DateFormat, "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd", "yyyyMMdd", "yyyyMMdd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-dd HH:mm:ss.FFFFFFF" };
+
+        internal static DateTime ToDateTime(object value)
+        {
+            if (value is DateTime d) return d;
+            string text = Convert.ToString(value, CultureInfo.InvariantCulture).Trim();
+            if (DateTime.TryParseExact(text, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) return d;
+            return DateTime.Parse(text, CultureInfo.InvariantCulture);
+        }
+    }
+}
