@@ -149,6 +149,8 @@ namespace System.Data.SqlClient
                     t.RemoveRange(i--, 2);
                 else if ((tok.Is("varchar") || tok.Is("nvarchar") || tok.Is("varbinary")) && Next(t, i + 1, "(") && i + 3 < t.Count && t[i + 2].Is("max"))
                     t.RemoveRange(i + 1, 3);
+                else if (tok.Is("convert") && Next(t, i + 1, "("))
+                    Convert(t, i);
                 else if (tok.Is("select") && Top(t, i))
                     continue;
                 else if (tok.K == Kind.Var)
@@ -190,6 +192,35 @@ namespace System.Data.SqlClient
             t.Insert(i, new Token(Kind.Word, "limit"));
             t.InsertRange(i + 1, limit);
             return false;
+        }
+
+        /// <summary>CONVERT(type, expr[, style]) becomes tsql_convert(expr, 'type', style).</summary>
+        static void Convert(List<Token> t, int at)
+        {
+            int close = Close(t, at + 1), comma = at + 2, depth = 0;
+            for (; comma < close && !(depth == 0 && t[comma].Is(",")); comma++)
+                depth += t[comma].Is("(") ? 1 : t[comma].Is(")") ? -1 : 0;
+            string type = Render(t.GetRange(at + 2, comma - at - 2));
+            t[at] = new Token(Kind.Word, "tsql_convert");
+            t.RemoveRange(at + 2, comma - at - 1);
+            close -= comma - at - 1;
+            int style = close;
+            for (int i = at + 2, d = 0; i < close; i++)
+            {
+                d += t[i].Is("(") ? 1 : t[i].Is(")") ? -1 : 0;
+                if (d == 0 && t[i].Is(",")) style = i;
+            }
+            t.InsertRange(style, new[] { new Token(Kind.Op, ","), new Token(Kind.Str, "'" + type + "'") });
+        }
+
+        static object Convert(object value, string type, object style)
+        {
+            if (value == null || value == DBNull.Value) return null;
+            type = type.ToLowerInvariant();
+            if (type.Contains("char"))
+                return style is long code && code == 112 ? ToDateTime(value).ToString("yyyyMMdd") : System.Convert.ToString(value, CultureInfo.InvariantCulture);
+            if (type.StartsWith("date")) return ToDateTime(value).ToString(DateFormat, CultureInfo.InvariantCulture);
+            return System.Convert.ToInt64(value, CultureInfo.InvariantCulture);
         }
 
         static int Close(List<Token> t, int open)
@@ -255,13 +286,15 @@ namespace System.Data.SqlClient
                 case DateTime d: return d.ToString(DateFormat, CultureInfo.InvariantCulture);
                 case bool b: return b ? 1 : 0;
                 case Guid g: return g.ToString().ToUpperInvariant();
-                case Enum e: return Convert.ToInt64(e);
+                case Enum e: return System.Convert.ToInt64(e);
                 default: return value;
             }
         }
 
         internal static void RegisterFunctions(SqliteConnection connection)
         {
+            connection.CreateFunction("tsql_convert", (object value, string type) => Convert(value, type, null));
+            connection.CreateFunction("tsql_convert", (object value, string type, object style) => Convert(value, type, style));
         }
 
         /// <summary>The .NET type of a declared SQL Server column type; null when it follows the value.</summary>
@@ -293,9 +326,9 @@ namespace System.Data.SqlClient
             if (type == null)
                 return value is long l && l >= int.MinValue && l <= int.MaxValue ? (int)l : value;
             if (type == typeof(DateTime)) return ToDateTime(value);
-            if (type == typeof(bool)) return value is string s ? s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) : Convert.ToInt64(value) != 0;
+            if (type == typeof(bool)) return value is string s ? s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) : System.Convert.ToInt64(value) != 0;
             if (type == typeof(Guid)) return value is byte[] b ? new Guid(b) : Guid.Parse(value.ToString());
-            return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+            return System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
 
         static readonly string[] DateFormats = { DateFormat, "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd", "yyyyMMdd", "yyyyMMdd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-dd HH:mm:ss.FFFFFFF" };
@@ -303,7 +336,7 @@ namespace System.Data.SqlClient
         internal static DateTime ToDateTime(object value)
         {
             if (value is DateTime d) return d;
-            string text = Convert.ToString(value, CultureInfo.InvariantCulture).Trim();
+            string text = System.Convert.ToString(value, CultureInfo.InvariantCulture).Trim();
             if (DateTime.TryParseExact(text, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) return d;
             return DateTime.Parse(text, CultureInfo.InvariantCulture);
         }
