@@ -153,6 +153,8 @@ namespace System.Data.SqlClient
                     Convert(t, i);
                 else if (tok.Is("select") && Top(t, i))
                     continue;
+                else if (tok.Is("+") && (t[i - 1].K == Kind.Str || (i + 1 < t.Count && t[i + 1].K == Kind.Str)))
+                    t[i] = new Token(Kind.Op, "||");
                 else if (tok.K == Kind.Var)
                     tok.Text = tok.Text.ToLowerInvariant();
             }
