@@ -153,11 +153,41 @@ namespace System.Data.SqlClient
                     Convert(t, i);
                 else if (tok.Is("select") && Top(t, i))
                     continue;
+                else if ((tok.Is("select") || tok.Is(",")) && i + 2 < t.Count && t[i + 1].IsName && t[i + 2].Is("=") && InSelectList(t, i))
+                    Alias(t, i + 1);
                 else if (tok.Is("+") && (t[i - 1].K == Kind.Str || (i + 1 < t.Count && t[i + 1].K == Kind.Str)))
                     t[i] = new Token(Kind.Op, "||");
                 else if (tok.K == Kind.Var)
                     tok.Text = tok.Text.ToLowerInvariant();
             }
+        }
+
+        /// <summary>Whether the token at i is SELECT or a comma of a select list, before its FROM.</summary>
+        static bool InSelectList(List<Token> t, int i)
+        {
+            for (int depth = 0; i >= 0; i--)
+            {
+                if (t[i].Is(")")) depth++;
+                else if (t[i].Is("(") && --depth < 0) return false;
+                else if (depth == 0 && t[i].Is("select")) return true;
+                else if (depth == 0 && (t[i].Is("from") || t[i].Is("where") || t[i].Is("set") || t[i].Is("on"))) return false;
+            }
+            return false;
+        }
+
+        /// <summary>The select-list item name = expr becomes expr as name.</summary>
+        static void Alias(List<Token> t, int at)
+        {
+            Token name = t[at];
+            t.RemoveRange(at, 2);
+            int end = at, depth = 0;
+            for (; end < t.Count; end++)
+            {
+                if (t[end].Is("(")) depth++;
+                else if (t[end].Is(")") && --depth < 0) break;
+                else if (depth == 0 && (t[end].Is(",") || t[end].Is("from"))) break;
+            }
+            t.InsertRange(end, new[] { new Token(Kind.Word, "as"), name });
         }
 
         static bool Next(List<Token> t, int i, string op) => i < t.Count && t[i].Is(op);
@@ -259,9 +289,48 @@ namespace System.Data.SqlClient
                 if (!values.ContainsKey(key)) values[key] = ToSqlite(p.Value);
             }
             int changes = 0;
+            var tables = new Dictionary<string, string>();
             foreach (var statement in Translate(connection, sql))
-                changes += Run(connection, Render(statement), values, onResult);
+                changes += Interpret(connection, statement, values, tables, onResult);
+            foreach (string table in tables.Values) connection.Exec($"drop table if exists temp.{table}");
             return changes;
+        }
+
+        /// <summary>
+        /// Runs one statement of a batch: DECLARE of variables and table variables, SET @v = ... and
+        /// SELECT @v = ... keep the value for the statements after it; others run on SQLite.
+        /// </summary>
+        static int Interpret(SqlConnection connection, List<Token> t, Dictionary<string, object> values, Dictionary<string, string> tables, Action<SqliteDataReader> onResult)
+        {
+            for (int i = 0; i < t.Count; i++)
+                if (t[i].K == Kind.Var && tables.TryGetValue(t[i].Text, out string table)) t[i] = new Token(Kind.Raw, "temp." + table);
+            if (t[0].Is("declare"))
+            {
+                for (int i = 1; i < t.Count; i++)
+                {
+                    if (t[i].K != Kind.Var) continue;
+                    if (i + 1 < t.Count && t[i + 1].Is("table"))
+                    {
+                        string name = "\"tsql_" + t[i].Text.TrimStart('@') + "\"";
+                        int close = Close(t, i + 2);
+                        tables[t[i].Text] = name;
+                        connection.Exec($"drop table if exists temp.{name}; create temp table {name} {Render(t.GetRange(i + 2, close - i - 1))}");
+                        i = close;
+                    }
+                    else values[t[i].Text] = DBNull.Value;
+                }
+                return 0;
+            }
+            if ((t[0].Is("set") || t[0].Is("select")) && t.Count > 2 && t[1].K == Kind.Var && t[2].Is("="))
+            {
+                object value = DBNull.Value;
+                var select = new List<Token> { new Token(Kind.Word, "select") };
+                select.AddRange(t.GetRange(3, t.Count - 3));
+                Run(connection, Render(select), values, r => { if (r.Read()) value = r.GetValue(0); });
+                values[t[1].Text] = value;
+                return 0;
+            }
+            return Run(connection, Render(t), values, onResult);
         }
 
         static int Run(SqlConnection connection, string sql, Dictionary<string, object> values, Action<SqliteDataReader> onResult)
