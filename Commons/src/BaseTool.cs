@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Threading;
 
 namespace ElvaLor.PACS.Tools.FixUp.Commons
 {
@@ -21,6 +22,10 @@ namespace ElvaLor.PACS.Tools.FixUp.Commons
         }
 
         protected SqlConnection mDB;
+
+        /// <summary>Times of day between which the tool may work; both zero means always.</summary>
+        public TimeSpan mStartTime;
+        public TimeSpan mStopTime;
 
         public BaseTool(string databaseServer)
         {
@@ -47,6 +52,28 @@ namespace ElvaLor.PACS.Tools.FixUp.Commons
         {
             Console.Out.WriteLine(msg);
             Console.Out.Flush();
+        }
+
+        /// <summary>
+        /// Waits while the time of day lies outside the window from mStartTime to mStopTime; a
+        /// window whose stop time is earlier than its start time passes midnight.
+        /// </summary>
+        public void CheckPause()
+        {
+            if (mStartTime == TimeSpan.Zero && mStopTime == TimeSpan.Zero)
+                return;
+            bool waiting = false;
+            while (true)
+            {
+                TimeSpan now = DateTime.Now.TimeOfDay;
+                bool inWindow = mStartTime <= mStopTime ? now >= mStartTime && now < mStopTime : now >= mStartTime || now < mStopTime;
+                if (inWindow)
+                    return;
+                if (!waiting)
+                    WriteLine(string.Format("Outside of the working time {0} - {1}, waiting...", mStartTime, mStopTime));
+                waiting = true;
+                Thread.Sleep(10000);
+            }
         }
 
         /// <summary>

@@ -95,7 +95,11 @@ namespace System.Data.SqlClient
                 else current.Add(t);
             }
             if (current.Count > 0) statements.Add(current);
-            foreach (var s in statements) Rewrite(connection, s);
+            foreach (var s in statements)
+            {
+                Rewrite(connection, s);
+                UpdateFrom(s);
+            }
             return statements;
         }
 
@@ -188,6 +192,52 @@ namespace System.Data.SqlClient
                 else if (depth == 0 && (t[end].Is(",") || t[end].Is("from"))) break;
             }
             t.InsertRange(end, new[] { new Token(Kind.Word, "as"), name });
+        }
+
+        /// <summary>
+        /// UPDATE a SET a.x = ... FROM T a JOIN U u ON c ... WHERE w becomes SQLite's
+        /// UPDATE T AS a SET x = ... FROM U u ... WHERE (c) AND (w).
+        /// </summary>
+        static void UpdateFrom(List<Token> t)
+        {
+            if (t.Count < 4 || !t[0].Is("update") || !t[1].IsName || !t[2].Is("set")) return;
+            string alias = t[1].Text;
+            int from = -1, depth = 0;
+            for (int i = 3; i < t.Count && from < 0; i++)
+            {
+                depth += t[i].Is("(") ? 1 : t[i].Is(")") ? -1 : 0;
+                if (depth == 0 && t[i].Is("from")) from = i;
+            }
+            if (from < 0) return;
+            int at = t.FindIndex(from, x => x.IsName && x.Text.Equals(alias, StringComparison.OrdinalIgnoreCase));
+            int join = t.FindIndex(at, x => x.Is("join")), on = t.FindIndex(join, x => x.Is("on"));
+            int end = t.FindIndex(on, x => x.Is("join") || x.Is("inner") || x.Is("left") || x.Is("where"));
+            if (end < 0) end = t.Count;
+            int where = t.FindIndex(on, x => x.Is("where"));
+            var result = new List<Token> { t[0] };
+            result.AddRange(t.GetRange(from + 1, at - from - 1));
+            result.Add(new Token(Kind.Word, "as"));
+            result.Add(t[1]);
+            for (int i = 2; i < from; i++)
+                if (!(t[i].IsName && t[i].Text.Equals(alias, StringComparison.OrdinalIgnoreCase) && Next(t, i + 1, ".") && (t[i - 1].Is("set") || t[i - 1].Is(","))))
+                    result.Add(t[i]);
+                else i++;
+            result.Add(t[from]);
+            result.AddRange(t.GetRange(join + 1, on - join - 1));
+            result.AddRange(t.GetRange(end, (where < 0 ? t.Count : where) - end));
+            result.Add(new Token(Kind.Word, "where"));
+            result.Add(new Token(Kind.Op, "("));
+            result.AddRange(t.GetRange(on + 1, end - on - 1));
+            result.Add(new Token(Kind.Op, ")"));
+            if (where >= 0)
+            {
+                result.Add(new Token(Kind.Word, "and"));
+                result.Add(new Token(Kind.Op, "("));
+                result.AddRange(t.GetRange(where + 1, t.Count - where - 1));
+                result.Add(new Token(Kind.Op, ")"));
+            }
+            t.Clear();
+            t.AddRange(result);
         }
 
         static bool Next(List<Token> t, int i, string op) => i < t.Count && t[i].Is(op);

@@ -10,3 +10,6 @@ create table RoutingObject (RoutingObjectKey integer primary key, RuleId int, So
 create table DicomReportQueryRetrieve (ReportQueryRetrieveID integer primary key, RemoteAppEntity varchar(16), Mark int, Enable bit);
 create table Report (ReportID integer primary key, StudyKey int, VolumeID int, FilePath varchar(256), Status varchar(1), UserID int, UserName varchar(64), TimeStamp datetime, RISOrderKey int, StudyInstanceUID varchar(64), SOPInstanceKey bigint);
 create table DICOMWebConfig (Domain varchar(64), Name varchar(64), Value varchar(1024));
+create table RISPatient (RISPatientKey int primary key, PatientID varchar(64), IssuerOfPatientID varchar(64));
+create table RISOrder (RISOrderKey int primary key, RISPatientKey int, AccessionNumber varchar(16));
+create table ObjectManipJob (ObjectManipJobKey integer primary key, Status int);
