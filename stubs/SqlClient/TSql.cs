@@ -77,30 +77,70 @@ namespace System.Data.SqlClient
 
         static string Unquote(string name) => name.Trim().Trim('[', ']', '"');
 
-        /// <summary>Splits a batch into its statements, each rewritten for SQLite.</summary>
-        internal static List<List<Token>> Translate(SqlConnection connection, string sql)
+        static readonly string[] StatementStarts = { "select", "insert", "update", "delete", "declare", "set", "if", "else", "begin", "end", "create", "drop", "exec" };
+
+        /// <summary>
+        /// The end (exclusive) of the statement that starts at start, in a batch whose statements
+        /// may or may not end with ';'. A WITH takes the statement that its CTEs serve; IF takes its condition, one statement or BEGIN ... END
+        /// block, and an ELSE part.
+        /// </summary>
+        static int StatementEnd(List<Token> t, int start)
         {
-            var statements = new List<List<Token>>();
-            var current = new List<Token>();
-            int depth = 0;
-            foreach (Token t in Tokenize(sql))
+            if (t[start].Is("if"))
             {
-                if (t.Is("(")) depth++;
-                if (t.Is(")")) depth--;
-                if (t.Is(";") && depth == 0)
+                int end = StatementEnd(t, ConditionEnd(t, start + 1));
+                return end < t.Count && t[end].Is("else") ? StatementEnd(t, end + 1) : end;
+            }
+            bool begin = t[start].Is("begin"), with = t[start].Is("with"), insert = t[start].Is("insert"), update = t[start].Is("update");
+            int depth = 0, blocks = 0;
+            for (int i = start + 1; i < t.Count; i++)
+            {
+                Token x = t[i];
+                if (x.Is("(")) depth++;
+                else if (x.Is(")")) depth--;
+                if (depth > 0) continue;
+                if (x.Is(";") && !begin) return i;
+                if (x.Is("case") || (begin && x.Is("begin"))) { blocks++; continue; }
+                if (x.Is("end") && blocks > 0) { blocks--; continue; }
+                if (begin)
                 {
-                    if (current.Count > 0) statements.Add(current);
-                    current = new List<Token>();
+                    if (x.Is("end")) return i + 1;
+                    continue;
                 }
-                else current.Add(t);
+                if (blocks > 0 || Array.FindIndex(StatementStarts, x.Is) < 0) continue;
+                if (with)
+                {
+                    with = false;
+                    insert = x.Is("insert");
+                    update = x.Is("update");
+                    continue;
+                }
+                if (x.Is("select") && (insert || t[i - 1].Is("union") || t[i - 1].Is("all")))
+                {
+                    insert = false;
+                    continue;
+                }
+                if (x.Is("set") && update)
+                {
+                    update = false;
+                    continue;
+                }
+                return i;
             }
-            if (current.Count > 0) statements.Add(current);
-            foreach (var s in statements)
+            return t.Count;
+        }
+
+        /// <summary>The end of an IF condition: the first statement keyword outside parentheses.</summary>
+        static int ConditionEnd(List<Token> t, int start)
+        {
+            int depth = 0, i = start;
+            for (; i < t.Count; i++)
             {
-                Rewrite(connection, s);
-                UpdateFrom(s);
+                if (t[i].Is("(")) depth++;
+                else if (t[i].Is(")")) depth--;
+                else if (depth == 0 && Array.FindIndex(StatementStarts, t[i].Is) >= 0) break;
             }
-            return statements;
+            return i;
         }
 
         static void Rewrite(SqlConnection connection, List<Token> t)
@@ -140,6 +180,10 @@ namespace System.Data.SqlClient
                     t.RemoveRange(i, 4);
                     t.Insert(i, new Token(Kind.Raw, $"(select 1 from {schema}.sqlite_master where type in ('table', 'view') and name = '{table}' collate nocase)"));
                 }
+                else if ((tok.Is("sysobjects") || tok.Is("syscolumns")) && !(i > 0 && t[i - 1].Is(".")))
+                    t[i] = new Token(Kind.Raw, tok.Is("sysobjects")
+                        ? "(select rowid as id, name from main.sqlite_master where type in ('table', 'view'))"
+                        : "(select m.rowid as id, p.name as name from main.sqlite_master m join pragma_table_info(m.name, 'main') p where m.type = 'table')");
                 else if (tok.Is("current_timestamp"))
                     t[i] = new Token(Kind.Raw, Now);
                 else if (tok.Is("getdate") && Next(t, i + 1, "(") && Next(t, i + 2, ")"))
@@ -332,28 +376,65 @@ namespace System.Data.SqlClient
         /// <summary>Runs each statement of the batch; onResult sees every statement that gives rows.</summary>
         internal static int Execute(SqlConnection connection, string sql, SqlParameterCollection parameters, Action<SqliteDataReader> onResult)
         {
-            var values = new Dictionary<string, object>();
+            var batch = new Batch { Connection = connection, OnResult = onResult };
             foreach (SqlParameter p in parameters)
             {
                 string key = "@" + p.ParameterName.TrimStart('@').ToLowerInvariant();
-                if (!values.ContainsKey(key)) values[key] = ToSqlite(p.Value);
+                if (!batch.Values.ContainsKey(key)) batch.Values[key] = ToSqlite(p.Value);
             }
+            try
+            {
+                return Block(batch, Tokenize(sql));
+            }
+            finally
+            {
+                foreach (string table in batch.Tables.Values) connection.Exec($"drop table if exists temp.{table}");
+            }
+        }
+
+        /// <summary>A batch's connection, parameters and variables, and table variables.</summary>
+        sealed class Batch
+        {
+            public SqlConnection Connection;
+            public Action<SqliteDataReader> OnResult;
+            public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
+            public readonly Dictionary<string, string> Tables = new Dictionary<string, string>();
+        }
+
+        static int Block(Batch batch, List<Token> t)
+        {
             int changes = 0;
-            var tables = new Dictionary<string, string>();
-            foreach (var statement in Translate(connection, sql))
-                changes += Interpret(connection, statement, values, tables, onResult);
-            foreach (string table in tables.Values) connection.Exec($"drop table if exists temp.{table}");
+            for (int pos = 0; pos < t.Count;)
+            {
+                if (t[pos].Is(";")) { pos++; continue; }
+                int end = StatementEnd(t, pos);
+                changes += Statement(batch, t.GetRange(pos, end - pos));
+                pos = end;
+            }
             return changes;
         }
 
         /// <summary>
-        /// Runs one statement of a batch: DECLARE of variables and table variables, SET @v = ... and
-        /// SELECT @v = ... keep the value for the statements after it; others run on SQLite.
+        /// Runs one statement: BEGIN ... END and IF ... ELSE run their parts; DECLARE of variables
+        /// and table variables, SET @v = ... and SELECT @v = ... keep the value for the statements
+        /// after it; the others are rewritten and run on SQLite.
         /// </summary>
-        static int Interpret(SqlConnection connection, List<Token> t, Dictionary<string, object> values, Dictionary<string, string> tables, Action<SqliteDataReader> onResult)
+        static int Statement(Batch batch, List<Token> t)
         {
+            if (t[0].Is("begin"))
+                return Block(batch, t.GetRange(1, t.Count - 2));
+            if (t[0].Is("if"))
+            {
+                int condition = ConditionEnd(t, 1), then = StatementEnd(t, condition);
+                object truth = Scalar(batch, t.GetRange(1, condition - 1), true);
+                if (truth != DBNull.Value && System.Convert.ToInt64(truth) != 0)
+                    return Statement(batch, t.GetRange(condition, then - condition));
+                return then < t.Count ? Statement(batch, t.GetRange(then + 1, t.Count - then - 1)) : 0;
+            }
+            Rewrite(batch.Connection, t);
+            UpdateFrom(t);
             for (int i = 0; i < t.Count; i++)
-                if (t[i].K == Kind.Var && tables.TryGetValue(t[i].Text, out string table)) t[i] = new Token(Kind.Raw, "temp." + table);
+                if (t[i].K == Kind.Var && batch.Tables.TryGetValue(t[i].Text, out string table)) t[i] = new Token(Kind.Raw, "temp." + table);
             if (t[0].Is("declare"))
             {
                 for (int i = 1; i < t.Count; i++)
@@ -363,24 +444,31 @@ namespace System.Data.SqlClient
                     {
                         string name = "\"tsql_" + t[i].Text.TrimStart('@') + "\"";
                         int close = Close(t, i + 2);
-                        tables[t[i].Text] = name;
-                        connection.Exec($"drop table if exists temp.{name}; create temp table {name} {Render(t.GetRange(i + 2, close - i - 1))}");
+                        batch.Tables[t[i].Text] = name;
+                        batch.Connection.Exec($"drop table if exists temp.{name}; create temp table {name} {Render(t.GetRange(i + 2, close - i - 1))}");
                         i = close;
                     }
-                    else values[t[i].Text] = DBNull.Value;
+                    else batch.Values[t[i].Text] = DBNull.Value;
                 }
                 return 0;
             }
             if ((t[0].Is("set") || t[0].Is("select")) && t.Count > 2 && t[1].K == Kind.Var && t[2].Is("="))
             {
-                object value = DBNull.Value;
-                var select = new List<Token> { new Token(Kind.Word, "select") };
-                select.AddRange(t.GetRange(3, t.Count - 3));
-                Run(connection, Render(select), values, r => { if (r.Read()) value = r.GetValue(0); });
-                values[t[1].Text] = value;
+                batch.Values[t[1].Text] = Scalar(batch, t.GetRange(3, t.Count - 3), false);
                 return 0;
             }
-            return Run(connection, Render(t), values, onResult);
+            return Run(batch.Connection, Render(t), batch.Values, batch.OnResult);
+        }
+
+        /// <summary>The value of an expression, as SELECT expr gives it.</summary>
+        static object Scalar(Batch batch, List<Token> expression, bool rewrite)
+        {
+            var select = new List<Token> { new Token(Kind.Word, "select") };
+            select.AddRange(expression);
+            if (rewrite) Rewrite(batch.Connection, select);
+            object value = DBNull.Value;
+            Run(batch.Connection, Render(select), batch.Values, r => { if (r.Read()) value = r.GetValue(0); });
+            return value;
         }
 
         static int Run(SqlConnection connection, string sql, Dictionary<string, object> values, Action<SqliteDataReader> onResult)

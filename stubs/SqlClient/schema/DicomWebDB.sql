@@ -13,3 +13,5 @@ create table DICOMWebConfig (Domain varchar(64), Name varchar(64), Value varchar
 create table RISPatient (RISPatientKey int primary key, PatientID varchar(64), IssuerOfPatientID varchar(64));
 create table RISOrder (RISOrderKey int primary key, RISPatientKey int, AccessionNumber varchar(16));
 create table ObjectManipJob (ObjectManipJobKey integer primary key, Status int);
+create table UserEntries (UserID integer primary key, Login varchar(64), UserName varchar(64), ADUserType int);
+create table ADDomain (ADDomainKey integer primary key, DomainName varchar(64), LDAPServer varchar(256), LDAPServiceUser varchar(256), LDAPServicePassword varchar(256), LoginEnabled bit, [Default] bit, AuthenticationMethod tinyint, AuthenticationType int);
