@@ -1631,6 +1631,7 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 					if (remoteDeptAssigmnent == null)
 					{
 						WriteLine("Adding permission \"" + localDeptAssignment.Description + "\" for department " + departmentName + ".");
+						mChanged = true;
 						this.InsertDeptAssignment(mRemoteDB, localDeptAssignment.FunktionId, remoteDepartmentId, localDeptAssignment.Flags);
 					}
 					else
@@ -1638,6 +1639,7 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 						if (localDeptAssignment.Flags != remoteDeptAssigmnent.Flags)
 						{
 							WriteLine($"Updating flag for permission \"{localDeptAssignment.Description}\" for department {departmentName}: {remoteDeptAssigmnent.Flags} -> {localDeptAssignment.Flags}.");
+							mChanged = true;
 							this.UpdateDeptAssignment(mRemoteDB, localDeptAssignment.FunktionId, remoteDepartmentId, localDeptAssignment.Flags);
 						}
 					}
@@ -1674,6 +1676,7 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 					if (localDeptAssigmnentsCount == 0)
 					{
 						WriteLine("Delete permission \"" + remoteDeptAssignment.Description + "\" for department " + departmentName + ".");
+						mChanged = true;
 						this.DeleteDeptAssignment(mRemoteDB, remoteDeptAssignment.FunktionId, remoteDeptAssignment.DepartmentID);
 					}
 				}
@@ -1927,14 +1930,15 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 			var localPriorities = localTemplateMapping.Select(e => (localKeyToName[e.ADDomainKey], e.ADGroup, localUser[e.UserId].mLogin, e.Priority)).Select(e => new { ServerName = e.Item1.LDAPServer, DomainName = e.Item1.DomainName, ADGroup = e.ADGroup, UserName = e.mLogin, Priority = e.Priority }).ToDictionary(e => (e.ServerName, e.DomainName, e.ADGroup, e.UserName), e => e.Priority);
 			var remotePriorities = remoteTemplateMapping.Select(e => (remoteKeyToName[e.ADDomainKey], e.ADGroup, remoteUser[e.UserId].mLogin, e.Priority)).Select(e => new { ServerName = e.Item1.LDAPServer, DomainName = e.Item1.DomainName, ADGroup = e.ADGroup, UserName = e.mLogin, Priority = e.Priority }).ToDictionary(e => (e.ServerName, e.DomainName, e.ADGroup, e.UserName), e => e.Priority);
 
-			var localEntries = localTemplateMapping.Select(e => (localKeyToName[e.ADDomainKey], e.ADGroup, localUser[e.UserId].mLogin)).Select(e => (ServerName: e.Item1.LDAPServer, DomainName: e.Item1.DomainName, ADGroup: e.ADGroup, UserName: e.mLogin)).ToHashSet(new TemplateUserTupleComparer());
-			var remoteEntries = remoteTemplateMapping.Select(e => (remoteKeyToName[e.ADDomainKey], e.ADGroup, remoteUser[e.UserId].mLogin)).Select(e => (ServerName: e.Item1.LDAPServer, DomainName: e.Item1.DomainName, ADGroup: e.ADGroup, UserName: e.mLogin)).ToHashSet(new TemplateUserTupleComparer());
+			var localEntries = localTemplateMapping.Select(e => (localKeyToName[e.ADDomainKey], e.ADGroup, localUser[e.UserId].mLogin)).Select(e => (ServerName: e.Item1.LDAPServer, DomainName: e.Item1.DomainName, ADGroup: e.ADGroup, UserName: e.mLogin)).ToHashSet<(string ServerName, string DomainName, string ADGroup, string UserName)>(new TemplateUserTupleComparer());
+			var remoteEntries = remoteTemplateMapping.Select(e => (remoteKeyToName[e.ADDomainKey], e.ADGroup, remoteUser[e.UserId].mLogin)).Select(e => (ServerName: e.Item1.LDAPServer, DomainName: e.Item1.DomainName, ADGroup: e.ADGroup, UserName: e.mLogin)).ToHashSet<(string ServerName, string DomainName, string ADGroup, string UserName)>(new TemplateUserTupleComparer());
 
 
 
 			localEntries.Except(remoteEntries).ToList().ForEach(e =>
 			{
 				WriteLine("Adding mapping for for template user " + e.UserName + " for AD group " + e.ADGroup + " in domain " + e.DomainName + " on server " + e.ServerName + " to user " + e.UserName + ".");
+				mChanged = true;
 				if (!this.configuration.dryrun)
 				{
 					using (SqlCommand cmd = new SqlCommand("insert into ADUserTemplateMapping (ADGroup, UserID, Priority, ADDomainKey) values (@adGroup, @userID, @priority, @adDomainKey)", mRemoteDB))
@@ -1952,6 +1956,7 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 			localEntries.Intersect(remoteEntries).Where(e => localPriorities[e] != remotePriorities[e]).ToList().ForEach(e =>
 			{
 				WriteLine($"Updating priority for AD template user mapping for group {e.ADGroup} in domain {e.DomainName} on server {e.ServerName} from {remotePriorities[e]} to {localPriorities[e]}.");
+				mChanged = true;
 				if (!this.configuration.dryrun)
 				{
 					using (SqlCommand cmd = new SqlCommand("update ADUserTemplateMapping set [Priority] = @priority where ADGroup = @adGroup and UserId = @userId and ADDomainKey = @adDomainKey", mRemoteDB))
@@ -1969,6 +1974,7 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 			remoteEntries.Except(localEntries).ToList().ForEach(e =>
 			{
 				WriteLine("Deleting mapping for template user " + e.UserName + " for group " + e.ADGroup + " in domain " + e.DomainName + " on server " + e.ServerName + ".");
+				mChanged = true;
 				if (!this.configuration.dryrun)
 				{
 					using (SqlCommand cmd = new SqlCommand("delete from ADUserTemplateMapping where ADGroup = @adGroup and ADDomainKey = @adDomainKey and UserID = @userId", mRemoteDB))
@@ -2036,12 +2042,13 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 			var remoteDepartments = GetAllGroups(this.mRemoteDB).ToDictionary(e => e.Value.mDepartmentID, e => e.Value);
 			var remoteDepartmentNameToId = remoteDepartments.ToDictionary(e => e.Value.mDepartment, e => e.Value.mDepartmentID);
 
-			var localEntries = localDepartmentMapping.Select(e => (localKeyToName[e.ADDomainKey], e.ADGroup, localDepartments[e.DepartmentID].mDepartment)).Select(e => (ServerName: e.Item1.LDAPServer, DomainName: e.Item1.DomainName, ADGroup: e.ADGroup, DepartmentName: e.mDepartment)).ToHashSet(new DepartmentTupleComparer());
-			var remoteEntries = remoteDepartmentMapping.Select(e => (remoteKeyToName[e.ADDomainKey], e.ADGroup, remoteDepartments[e.DepartmentID].mDepartment)).Select(e => (ServerName: e.Item1.LDAPServer, DomainName: e.Item1.DomainName, ADGroup: e.ADGroup, DepartmentName: e.mDepartment)).ToHashSet(new DepartmentTupleComparer());
+			var localEntries = localDepartmentMapping.Select(e => (localKeyToName[e.ADDomainKey], e.ADGroup, localDepartments[e.DepartmentID].mDepartment)).Select(e => (ServerName: e.Item1.LDAPServer, DomainName: e.Item1.DomainName, ADGroup: e.ADGroup, DepartmentName: e.mDepartment)).ToHashSet<(string ServerName, string DomainName, string ADGroup, string DepartmentName)>(new DepartmentTupleComparer());
+			var remoteEntries = remoteDepartmentMapping.Select(e => (remoteKeyToName[e.ADDomainKey], e.ADGroup, remoteDepartments[e.DepartmentID].mDepartment)).Select(e => (ServerName: e.Item1.LDAPServer, DomainName: e.Item1.DomainName, ADGroup: e.ADGroup, DepartmentName: e.mDepartment)).ToHashSet<(string ServerName, string DomainName, string ADGroup, string DepartmentName)>(new DepartmentTupleComparer());
 
 			localEntries.Except(remoteEntries).ToList().ForEach(e =>
 			{
 				WriteLine("Adding mapping for group " + e.ADGroup + " in domain " + e.DomainName + " on server " + e.ServerName + " to " + e.DepartmentName + ".");
+				mChanged = true;
 				if (!this.configuration.dryrun)
 				{
 					using (SqlCommand cmd = new SqlCommand("insert into ADDepartmentMapping (ADGroup, ADDomainKey, DepartmentID) values (@adGroup, @adDomainKey, @departmentId)", mRemoteDB))
@@ -2058,6 +2065,7 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 			remoteEntries.Except(localEntries).ToList().ForEach(e =>
 			{
 				WriteLine("Deleting mapping for group " + e.ADGroup + " in domain " + e.DomainName + " on server " + e.ServerName + ".");
+				mChanged = true;
 				if (!this.configuration.dryrun)
 				{
 					using (SqlCommand cmd = new SqlCommand("delete from ADDepartmentMapping where ADGroup = @adGroup and ADDomainKey = @adDomainKey and DepartmentID = @departmentId", mRemoteDB))

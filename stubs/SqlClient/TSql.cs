@@ -184,6 +184,8 @@ namespace System.Data.SqlClient
                     t[i] = new Token(Kind.Raw, tok.Is("sysobjects")
                         ? "(select rowid as id, name from main.sqlite_master where type in ('table', 'view'))"
                         : "(select m.rowid as id, p.name as name from main.sqlite_master m join pragma_table_info(m.name, 'main') p where m.type = 'table')");
+                else if (tok.Is("scope_identity") && Next(t, i + 1, "("))
+                    t[i] = new Token(Kind.Word, "last_insert_rowid");
                 else if (tok.Is("current_timestamp"))
                     t[i] = new Token(Kind.Raw, Now);
                 else if (tok.Is("getdate") && Next(t, i + 1, "(") && Next(t, i + 2, ")"))
@@ -199,6 +201,8 @@ namespace System.Data.SqlClient
                     t.RemoveRange(i + 1, 3);
                 else if (tok.Is("convert") && Next(t, i + 1, "("))
                     Convert(t, i);
+                else if (tok.Is("for") && Next(t, i + 1, "xml") && Next(t, i + 2, "path"))
+                    ForXmlPath(t, i);
                 else if (tok.Is("select") && Top(t, i))
                     continue;
                 else if ((tok.Is("select") || tok.Is(",")) && i + 2 < t.Count && t[i + 1].IsName && t[i + 2].Is("=") && InSelectList(t, i))
@@ -320,6 +324,27 @@ namespace System.Data.SqlClient
             return false;
         }
 
+        /// <summary>
+        /// (SELECT [DISTINCT] expr FROM ... FOR XML PATH('')) joins the values of expr:
+        /// (SELECT group_concat(v, '') FROM (SELECT [DISTINCT] expr AS v FROM ... ORDER BY 1)).
+        /// </summary>
+        static void ForXmlPath(List<Token> t, int at)
+        {
+            int open = at - 1;
+            for (int depth = 0; open >= 0; open--)
+            {
+                if (t[open].Is(")")) depth++;
+                else if (t[open].Is("(") && --depth < 0) break;
+            }
+            int from = open + 1;
+            for (int depth = 0; from < at && !(depth == 0 && t[from].Is("from")); from++)
+                depth += t[from].Is("(") ? 1 : t[from].Is(")") ? -1 : 0;
+            t.RemoveRange(at, Close(t, at + 3) - at + 1);
+            t.Insert(at, new Token(Kind.Raw, "order by 1)"));
+            t.Insert(from, new Token(Kind.Raw, "as tsql_xml"));
+            t.Insert(open + 1, new Token(Kind.Raw, "select group_concat(tsql_xml, '') from ("));
+        }
+
         /// <summary>CONVERT(type, expr[, style]) becomes tsql_convert(expr, 'type', style).</summary>
         static void Convert(List<Token> t, int at)
         {
@@ -423,6 +448,8 @@ namespace System.Data.SqlClient
         {
             if (t[0].Is("begin"))
                 return Block(batch, t.GetRange(1, t.Count - 2));
+            if (t[0].Is("set") && t.Count > 1 && t[1].Is("identity_insert"))
+                return 0;
             if (t[0].Is("if"))
             {
                 int condition = ConditionEnd(t, 1), then = StatementEnd(t, condition);

@@ -1,6 +1,5 @@
 namespace ElvaLor.PACS.Tools.UserSync.MeetingAndLabel
 {
-    using Model;
     using System;
     using System.Collections.Generic;
     using System.Data.SqlClient;

@@ -6,7 +6,7 @@ namespace Microsoft.CodeAnalysis
     /// Polyfill for missing CodeAnalysis library or attributes in dotnet Standard 2.1
     /// </summary>
     [AttributeUsage(
-        AttributeTargets.Module | AttributeTargets.Struct | AttributeTargets.Enum
+        AttributeTargets.Module | AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Enum
         | AttributeTargets.Constructor | AttributeTargets.Method | AttributeTargets.Property
         | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Interface
         | AttributeTargets.Delegate)]
