@@ -21,7 +21,6 @@ namespace System.Data.SqlClient
 
         public SqlConnection(string connectionString)
         {
-            ConnectionString = connectionString;
             foreach (string part in connectionString.Split(';'))
             {
                 int eq = part.IndexOf('=');
@@ -33,9 +32,8 @@ namespace System.Data.SqlClient
             }
         }
 
-        public string ConnectionString { get; }
-        public string DataSource { get; } = ".";
-        public string Database { get; } = "master";
+        internal string DataSource { get; } = ".";
+        internal string Database { get; } = "master";
 
         internal string Folder
         {
@@ -134,12 +132,6 @@ namespace System.Data.SqlClient
             Dispose();
         }
 
-        public void Rollback()
-        {
-            Inner.Rollback();
-            Dispose();
-        }
-
         public void Dispose()
         {
             Inner.Dispose();
@@ -189,9 +181,11 @@ namespace System.Data.SqlClient
     {
         public SqlCommand() { }
 
-        public SqlCommand(string text) { CommandText = text; }
-
-        public SqlCommand(string text, SqlConnection connection) : this(text) { Connection = connection; }
+        public SqlCommand(string text, SqlConnection connection)
+        {
+            CommandText = text;
+            Connection = connection;
+        }
 
         public SqlCommand(string text, SqlConnection connection, SqlTransaction transaction) : this(text, connection) { Transaction = transaction; }
 
@@ -265,14 +259,12 @@ namespace System.Data.SqlClient
         }
 
         public int FieldCount => mNames.Length;
-        public bool HasRows => mRows.Count > 0;
         public bool Read() => ++mRow < mRows.Count;
         public object this[int i] => GetValue(i);
         public object this[string name] => GetValue(GetOrdinal(name));
         public object GetValue(int i) => mRows[mRow][i];
         public bool IsDBNull(int i) => GetValue(i) == DBNull.Value;
         public Type GetFieldType(int i) => mTypes[i];
-        public string GetName(int i) => mNames[i];
 
         public int GetOrdinal(string name)
         {
