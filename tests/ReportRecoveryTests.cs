@@ -62,6 +62,16 @@ namespace PACSTools.Tests
         }
 
         [Fact]
+        public void WithoutCompressionLevelsTheSopClassComesFromSopConfiguration()
+        {
+            using var t = Seed();
+            t.Db("DicomWebDB", $"drop table ImageCompressionLevel; insert into SOPConfiguration values (1, '{SR}'), (2, '1.2.840.10008.5.1.4.1.1.2');" +
+                $"update Image set SOPClassKey = case when SOPClassUID = '{SR}' then 1 else 2 end, SOPClassUID = null");
+            var (_, output) = t.Run(Folder, Tool, "--start-date", "20240102", "--db", "srv");
+            Assert.Contains("20240102 - 3 OK, 1 updated, 1 inserted\n", output);
+        }
+
+        [Fact]
         public void DryRunCountsButWritesNothing()
         {
             using var t = Seed();
