@@ -172,6 +172,8 @@ namespace System.Data.SqlClient
                     continue;
                 }
                 Token tok = t[i];
+                if (tok.Is("select"))
+                    Top(t, i);
                 if (tok.Is("object_id") && Next(t, i + 1, "(") && i + 3 < t.Count && t[i + 2].K == Kind.Str && t[i + 3].Is(")"))
                 {
                     string[] parts = t[i + 2].Text.Trim('\'').Split('.');
@@ -203,8 +205,6 @@ namespace System.Data.SqlClient
                     Convert(t, i);
                 else if (tok.Is("for") && Next(t, i + 1, "xml") && Next(t, i + 2, "path"))
                     ForXmlPath(t, i);
-                else if (tok.Is("select") && Top(t, i))
-                    continue;
                 else if ((tok.Is("select") || tok.Is(",")) && i + 2 < t.Count && t[i + 1].IsName && t[i + 2].Is("=") && InSelectList(t, i))
                     Alias(t, i + 1);
                 else if (tok.Is("+") && (t[i - 1].K == Kind.Str || (i + 1 < t.Count && t[i + 1].K == Kind.Str)))
@@ -301,11 +301,11 @@ namespace System.Data.SqlClient
         }
 
         /// <summary>SELECT [DISTINCT] TOP n / TOP(n): the limit moves to the end of that select.</summary>
-        static bool Top(List<Token> t, int select)
+        static void Top(List<Token> t, int select)
         {
             int at = select + 1;
             if (at < t.Count && (t[at].Is("distinct") || t[at].Is("all"))) at++;
-            if (at >= t.Count || !t[at].Is("top")) return false;
+            if (at >= t.Count || !t[at].Is("top")) return;
             int end = at + 2;
             if (t[at + 1].Is("("))
             {
@@ -321,7 +321,6 @@ namespace System.Data.SqlClient
             }
             t.Insert(i, new Token(Kind.Word, "limit"));
             t.InsertRange(i + 1, limit);
-            return false;
         }
 
         /// <summary>
