@@ -11,7 +11,6 @@ namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Model
     /// </summary>
     public class MeetingsAndLabelData
     {
-        public string ServerName { get; private set; }
         public List<ShortUser> Users { get; set; }
         public List<ShortDepartment> Departments { get; set; }
         public List<Meeting> Meetings { get; set; }
@@ -28,7 +27,7 @@ namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Model
 
         public static MeetingsAndLabelData LoadFrom(SqlConnection db, string serverName)
         {
-            var data = new MeetingsAndLabelData { ServerName = serverName };
+            var data = new MeetingsAndLabelData();
             data.IsPost7_1_14 = ReadHelper.Read(db, "select COLUMN_NAME from INFORMATION_SCHEMA.columns where TABLE_NAME = 'Meeting' and COLUMN_NAME = 'Guid'", r => true).Count > 0;
             data.IsPost7_1_14d = ReadHelper.Read(db, "select case when object_id('TagOffline') is not null then 1 else 0 end", r => r.GetInt32(0) == 1)[0];
             string guidColumns = data.IsPost7_1_14 ? ", Guid, [Timestamp]" : "";
