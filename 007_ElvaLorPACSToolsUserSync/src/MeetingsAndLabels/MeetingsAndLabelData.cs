@@ -29,7 +29,7 @@ namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Model
         {
             var data = new MeetingsAndLabelData();
             data.IsPost7_1_14 = ReadHelper.Read(db, "select COLUMN_NAME from INFORMATION_SCHEMA.columns where TABLE_NAME = 'Meeting' and COLUMN_NAME = 'Guid'", r => true).Count > 0;
-            data.IsPost7_1_14d = ReadHelper.Read(db, "select case when object_id('TagOffline') is not null then 1 else 0 end", r => r.GetInt32(0) == 1)[0];
+            data.IsPost7_1_14d = ReadHelper.HasTagOfflineTable(db);
             string guidColumns = data.IsPost7_1_14 ? ", Guid, [Timestamp]" : "";
             data.Users = ReadHelper.Read(db, "select UserID, Login from UserEntries", r => new ShortUser { UserID = r.GetInt32(0), Login = r.GetString(1) });
             data.Departments = ReadHelper.Read(db, "select DepartmentID, Department from Department", r => new ShortDepartment { DepartmentID = r.GetInt32(0), Department = r.GetString(1) });

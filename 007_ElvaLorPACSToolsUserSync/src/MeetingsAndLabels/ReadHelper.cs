@@ -34,6 +34,12 @@ namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Database
             return studies;
         }
 
+        /// <summary>Whether the database has the table of offline tag assignments (7.1.14d and later).</summary>
+        internal static bool HasTagOfflineTable(SqlConnection db)
+        {
+            return Read(db, "select case when object_id('TagOffline') is not null then 1 else 0 end", r => r.GetInt32(0) == 1)[0];
+        }
+
         internal static List<T> Read<T>(SqlConnection db, string query, Func<SqlDataReader, T> read, params (string, object)[] parameters)
         {
             var rows = new List<T>();

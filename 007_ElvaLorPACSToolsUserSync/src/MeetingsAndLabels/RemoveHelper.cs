@@ -38,7 +38,7 @@ namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Database
             Console.WriteLine("Removing " + toRemove.Count + " tags.");
             if (!dryrun)
             {
-                bool hasTagOffline = ReadHelper.Read(db, "select case when object_id('TagOffline') is not null then 1 else 0 end", r => r.GetInt32(0) == 1)[0];
+                bool hasTagOffline = ReadHelper.HasTagOfflineTable(db);
                 foreach (Tag t in toRemove)
                 {
                     ReadHelper.Execute(db, "delete from TagAssignment where TagKey = @Key", ("Key", t.Key));
