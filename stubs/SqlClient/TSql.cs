@@ -202,7 +202,7 @@ namespace System.Data.SqlClient
                 else if ((tok.Is("varchar") || tok.Is("nvarchar") || tok.Is("varbinary")) && Next(t, i + 1, "(") && i + 3 < t.Count && t[i + 2].Is("max"))
                     t.RemoveRange(i + 1, 3);
                 else if (tok.Is("convert") && Next(t, i + 1, "("))
-                    Convert(t, i);
+                    ConvertCall(t, i);
                 else if (tok.Is("for") && Next(t, i + 1, "xml") && Next(t, i + 2, "path"))
                     ForXmlPath(t, i);
                 else if ((tok.Is("select") || tok.Is(",")) && i + 2 < t.Count && t[i + 1].IsName && t[i + 2].Is("=") && InSelectList(t, i))
@@ -345,7 +345,7 @@ namespace System.Data.SqlClient
         }
 
         /// <summary>CONVERT(type, expr[, style]) becomes tsql_convert(expr, 'type', style).</summary>
-        static void Convert(List<Token> t, int at)
+        static void ConvertCall(List<Token> t, int at)
         {
             int close = Close(t, at + 1), comma = at + 2, depth = 0;
             for (; comma < close && !(depth == 0 && t[comma].Is(",")); comma++)
