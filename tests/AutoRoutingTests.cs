@@ -19,7 +19,7 @@ namespace PACSTools.Tests
                 (routingObject == null ? "" : "drop table RoutingObject;" + routingObject));
             t.Db("DicomWebArchive", "insert into JBRaidDir values (2, '\\\\arch\\raid'); insert into JBFileMappings values (7, 2, 'f7.dcm');");
             t.Db("Validation", "create table AutoRoute (StudyKey int, DestAET varchar(32), Status varchar(16));" +
-                $"insert into AutoRoute values (10, '{destAet}', null)");
+                "insert into AutoRoute values (10, @DestAET, null)", ("DestAET", destAet));
             return t;
         }
 

@@ -16,8 +16,8 @@ namespace PACSTools.Tests
         static string EventFolder(ToolRunner t, string day, string token) =>
             Path.Combine(t.Root, "vol1", "Level1", day, Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(token + "\n"))).Substring(0, 6));
 
-        static void Kos(string path, string study, bool explicitVR = true) =>
-            Write(path, explicitVR, Str(0x0008, 0x0016, "UI", KOS), Str(0x0008, 0x0060, "CS", "KO"), Str(0x0020, 0x000D, "UI", study));
+        static void Kos(string path, string study) =>
+            Write(path, Str(0x0008, 0x0016, "UI", KOS), Str(0x0008, 0x0060, "CS", "KO"), Str(0x0020, 0x000D, "UI", study));
 
         [Fact]
         public void RecordsUnregisteredKosFilesOfEventsSinceTheStartDate()
@@ -27,14 +27,14 @@ namespace PACSTools.Tests
                 "(400000, '2024-02-01 08:00:00.000', 2056, 'a dst-old'), (499999, '2024-03-08 08:00:00.000', 2056, 'a dst-low-id'), " +
                 "(500000, '2024-03-01 08:00:00.000', 2056, 'a dst0'), (500001, '2024-03-05 10:00:00.000', 2056, 'src1 dst1'), " +
                 "(500002, '2024-03-06 11:00:00.000', 2056, 'src2 dst2'), (500003, '2024-03-06 12:00:00.000', 1000, 'src3 dst3'), (500004, '2024-03-06 13:00:00.000', 2056, 'single')");
-            t.Db("DicomWebDB", $"insert into StorageVolumes (VolumeID, LocalName) values (1, '{t.Root}/vol1'), (2, '');" +
-                "insert into Image (SOPInstanceKey, SOPInstanceUID) values (1, '1.2.11')");
+            t.Db("DicomWebDB", "insert into StorageVolumes (VolumeID, LocalName) values (1, @LocalName), (2, '');" +
+                "insert into Image (SOPInstanceKey, SOPInstanceUID) values (1, '1.2.11')", ("LocalName", t.Root + "/vol1"));
             string a = EventFolder(t, "2024/03/05", "dst1"), b = EventFolder(t, "2024/03/06", "dst2");
             Kos(Path.Combine(a, "1.2.10_x.dcm"), "S10");
             Kos(Path.Combine(a, "1.2.11_x.dcm"), "S11");
             File.WriteAllText(Path.Combine(a, "1.2.12_x.dcm"), "not DICOM");
             Kos(Path.Combine(a, "noprefix.dcm"), "S13");
-            Kos(Path.Combine(b, "1.2.20_y.dcm"), "S20", explicitVR: false);
+            Kos(Path.Combine(b, "1.2.20_y.dcm"), "S20");
             Kos(Path.Combine(EventFolder(t, "2024/03/01", "dst0"), "1.2.30_z.dcm"), "S30");
             Kos(Path.Combine(EventFolder(t, "2024/03/06", "dst3"), "1.2.31_z.dcm"), "S31");
             Kos(Path.Combine(EventFolder(t, "2024/03/08", "dst-low-id"), "1.2.32_z.dcm"), "S32");

@@ -24,7 +24,7 @@ namespace PACSTools.Tests
             File.WriteAllText(mLdif, "dn: dc=example,dc=com\nobjectClass: dcObject\nobjectClass: organization\no: Example\ndc: example\n" +
                 Person("jdoe", "jdoe", "John Doe") + Person("same", "same", "Same Name") + Person("corp", "CORP\\jroe", "Jane Roe") +
                 Person("abc", "abc", "Wrong Match") + Person("star", "a*", "Star Name"));
-            mSlapd = Process.Start(new ProcessStartInfo("bash") { ArgumentList = { System.IO.Path.Combine(ToolRunner.RepoRoot, "stubs", "ldap", "start-slapd.sh"), "38999", mLdif, "secret" } });
+            mSlapd = Process.Start(new ProcessStartInfo("bash") { ArgumentList = { System.IO.Path.Combine(ToolRunner.RepoRoot, "stubs", "ldap", "start-slapd.sh"), "38999", mLdif } });
             for (int i = 0; i < 100; i++)
             {
                 try { new TcpClient("127.0.0.1", 38999).Dispose(); return; }
@@ -32,9 +32,11 @@ namespace PACSTools.Tests
             }
         }
 
+        /// <summary>Stops the script as a user does, so that it stops slapd and removes its working folder.</summary>
         public void Dispose()
         {
-            mSlapd.Kill(true);
+            Process.Start("bash", new[] { "-c", "kill " + mSlapd.Id }).WaitForExit();
+            mSlapd.WaitForExit();
             File.Delete(mLdif);
         }
     }
@@ -46,8 +48,11 @@ namespace PACSTools.Tests
         static ToolRunner Seed(string users, string domain = null)
         {
             var t = new ToolRunner();
-            t.Db("DicomWebDB", "insert into UserEntries (Login, UserName, ADUserType) values " + users +
-                (domain == null ? "" : $";insert into ADDomain (DomainName, LDAPServer, [Default], AuthenticationType) values ('{domain}', '{DirectoryServer.Path}', 0, 0)"));
+            t.Db("DicomWebDB", "insert into UserEntries (Login, UserName, ADUserType) values " + users);
+            if (domain != null)
+            {
+                t.Db("DicomWebDB", "insert into ADDomain (DomainName, LDAPServer, [Default], AuthenticationType) values (@Domain, @Path, 0, 0)", ("Domain", domain), ("Path", DirectoryServer.Path));
+            }
             return t;
         }
 

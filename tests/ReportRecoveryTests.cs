@@ -10,26 +10,28 @@ namespace PACSTools.Tests
         const string SR = "1.2.840.10008.5.1.4.1.1.88.11";
 
         /// <summary>Writes an SR of the study with a concept name code and a verification flag, and registers it.</summary>
-        static void AddSR(ToolRunner t, int study, long key, string code, string flag, bool explicitVR = true)
+        static void AddSR(ToolRunner t, int study, long key, string code, string flag)
         {
-            Write(Path.Combine(t.Root, "share", "Level1", "2024", $"1.2.{key}_sr"), explicitVR,
+            Write(Path.Combine(t.Root, "share", "Level1", "2024", $"1.2.{key}_sr"),
                 Str(0x0008, 0x0016, "UI", SR),
-                Seq(0x0040, 0xA043, !explicitVR, new[] { Str(0x0008, 0x0100, "SH", code), Str(0x0008, 0x0102, "SH", "LN") }),
+                Seq(0x0040, 0xA043, new[] { Str(0x0008, 0x0100, "SH", code), Str(0x0008, 0x0102, "SH", "LN") }),
                 Str(0x0040, 0xA493, "CS", flag));
-            t.Db("DicomWebDB", $"insert into Image (SOPInstanceKey, SeriesKey, SOPInstanceUID, SOPClassUID, FilePath, Suffix, FileSizeKB, VolumeID) values ({key}, {study}, '1.2.{key}', '{SR}', '2024', 'sr', 1, 1)");
+            t.Db("DicomWebDB", "insert into Image (SOPInstanceKey, SeriesKey, SOPInstanceUID, SOPClassUID, FilePath, Suffix, FileSizeKB, VolumeID) values (@Key, @Study, @UID, @SR, '2024', 'sr', 1, 1)",
+                ("Key", key), ("Study", study), ("UID", $"1.2.{key}"), ("SR", SR));
         }
 
         static ToolRunner Seed()
         {
             var t = new ToolRunner();
             t.Db("DicomWebDB", "insert into DICOMWebConfig values ('StorageManager', 'RadiologyReportCodeValue', '18748-4, 11528-7');" +
-                $"insert into StorageVolumes (VolumeID, HostName, ShareName) values (1, '{t.Root.TrimStart('/')}', 'share');" +
+                "insert into StorageVolumes (VolumeID, HostName, ShareName) values (1, @HostName, 'share');" +
                 "insert into Study (StudyKey, StudyInstanceUID, StudyDate) values (1, 'S1', 20240102), (2, 'S2', 20240102), (3, 'S3', 20240102), (4, 'S4', 20240102), (5, 'S5', 20240102), (6, 'S6', 20240101);" +
                 "insert into Series values (1, 1), (2, 2), (3, 3), (4, 4), (5, 5), (6, 6);" +
                 "insert into Image (SOPInstanceKey, SeriesKey, SOPInstanceUID, SOPClassUID, FilePath, Suffix, VolumeID) values (100, 1, '1.2.100', '1.2.840.10008.5.1.4.1.1.2', '2024', 'ct', 1);" +
-                "insert into Report (ReportID, StudyKey, Status, SOPInstanceKey) values (20, 2, 'P', 201), (30, 3, 'F', 301), (40, 4, 'F', null), (50, 5, 'F', 501)");
+                "insert into Report (ReportID, StudyKey, Status, SOPInstanceKey) values (20, 2, 'P', 201), (30, 3, 'F', 301), (40, 4, 'F', null), (50, 5, 'F', 501)",
+                ("HostName", t.Root.TrimStart('/')));
             AddSR(t, 1, 101, "18748-4", "UNVERIFIED");
-            AddSR(t, 1, 102, "11528-7", "VERIFIED", explicitVR: false);
+            AddSR(t, 1, 102, "11528-7", "VERIFIED");
             AddSR(t, 1, 103, "18748-4", "UNVERIFIED");
             AddSR(t, 2, 201, "OTHER", "VERIFIED");
             AddSR(t, 2, 202, "18748-4", "UNVERIFIED");
@@ -65,8 +67,8 @@ namespace PACSTools.Tests
         public void WithoutCompressionLevelsTheSopClassComesFromSopConfiguration()
         {
             using var t = Seed();
-            t.Db("DicomWebDB", $"drop table ImageCompressionLevel; insert into SOPConfiguration values (1, '{SR}'), (2, '1.2.840.10008.5.1.4.1.1.2');" +
-                $"update Image set SOPClassKey = case when SOPClassUID = '{SR}' then 1 else 2 end, SOPClassUID = null");
+            t.Db("DicomWebDB", "drop table ImageCompressionLevel; insert into SOPConfiguration values (1, @SR), (2, '1.2.840.10008.5.1.4.1.1.2');" +
+                "update Image set SOPClassKey = case when SOPClassUID = @SR then 1 else 2 end, SOPClassUID = null", ("SR", SR));
             var (_, output) = t.Run(Folder, Tool, "--start-date", "20240102", "--db", "srv");
             Assert.Contains("20240102 - 3 OK, 1 updated, 1 inserted\n", output);
         }

@@ -7,17 +7,20 @@ using System.IO;
 namespace PACSTools.Tests
 {
     /// <summary>
-    /// A fresh stand-in server root for one test: seeds and reads its databases and runs a built
-    /// tool against it as a user does.
+    /// A fresh stand-in server root for one test with the folders of its servers (by default
+    /// srv): seeds and reads their databases and runs a built tool against them as a user does.
     /// </summary>
     public sealed class ToolRunner : IDisposable
     {
         public static readonly string RepoRoot = FindRoot();
         public readonly string Root = Path.Combine(Path.GetTempPath(), "pacs-tests-" + Guid.NewGuid().ToString("N"));
 
-        public ToolRunner()
+        public ToolRunner(params string[] servers)
         {
-            Directory.CreateDirectory(Root);
+            foreach (string server in servers.Length == 0 ? new[] { "srv" } : servers)
+            {
+                Directory.CreateDirectory(Path.Combine(Root, server));
+            }
             Environment.SetEnvironmentVariable(SqlConnection.RootVariable, Root);
         }
 
@@ -28,14 +31,19 @@ namespace PACSTools.Tests
             return dir;
         }
 
-        /// <summary>Runs a batch on a database of the server; gives the rows of its result.</summary>
-        public List<object[]> Sql(string server, string database, string sql)
+        /// <summary>Runs a batch with its parameters on a database of the server; gives the rows of its result.</summary>
+        public List<object[]> Sql(string server, string database, string sql, params (string Name, object Value)[] parameters)
         {
             var rows = new List<object[]>();
             using (var db = new SqlConnection($"Server={server};Database={database};integrated security=SSPI"))
             {
                 db.Open();
-                using (var reader = new SqlCommand(sql, db).ExecuteReader())
+                var cmd = new SqlCommand(sql, db);
+                foreach (var (name, value) in parameters)
+                {
+                    cmd.Parameters.AddWithValue(name, value);
+                }
+                using (var reader = cmd.ExecuteReader())
                     while (reader.Read())
                     {
                         var row = new object[reader.FieldCount];
@@ -46,10 +54,10 @@ namespace PACSTools.Tests
             return rows;
         }
 
-        public string Db(string database, string sql) => Db("srv", database, sql);
+        public string Db(string database, string sql, params (string, object)[] parameters) => Db("srv", database, sql, parameters);
 
-        public string Db(string server, string database, string sql) =>
-            string.Join("\n", Sql(server, database, sql).ConvertAll(r => string.Join("|", Array.ConvertAll(r, v => v is DateTime d ? d.ToString("yyyy-MM-dd HH:mm:ss") : v))));
+        public string Db(string server, string database, string sql, params (string, object)[] parameters) =>
+            string.Join("\n", Sql(server, database, sql, parameters).ConvertAll(r => string.Join("|", Array.ConvertAll(r, v => v is DateTime d ? d.ToString("yyyy-MM-dd HH:mm:ss") : v))));
 
         /// <summary>Starts the built tool of a numbered folder with the given arguments.</summary>
         public Process Start(string folder, string tool, params string[] args)

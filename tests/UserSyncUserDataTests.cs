@@ -8,11 +8,11 @@ namespace PACSTools.Tests
     {
         const string Folder = "007_ElvaLorPACSToolsUserSync", Tool = "UserSync";
 
-        const string Users = "insert into UserEntries (UserID, UserName, Login, Password, PasswordLifeTime, PasswordExpiry, Account, LifeTime, Rights, WrongInputCounter, " +
-            "Description, LevelNo, ReservedViewer, ReservedBasic, ReservedExpert, Reserved3D, AutoLogoffTime, ADUserType, ADUserTemplateRef, Insertion) values ";
-
-        static string User(int id, string name, string login, int level) =>
-            $"({id}, '{name}', '{login}', 'pw', 0, '2030-01-01 00:00:00.000', 1, 0, 0, 0, '', {level}, 0, 0, 0, 0, 30, 0, null, '2020-01-01 00:00:00.000')";
+        static void AddUser(ToolRunner t, string server, int id, string name, string login, int level) =>
+            t.Db(server, "DicomWebDB", "insert into UserEntries (UserID, UserName, Login, Password, PasswordLifeTime, PasswordExpiry, Account, LifeTime, Rights, WrongInputCounter, " +
+                "Description, LevelNo, ReservedViewer, ReservedBasic, ReservedExpert, Reserved3D, AutoLogoffTime, ADUserType, ADUserTemplateRef, Insertion) values " +
+                "(@ID, @Name, @Login, 'pw', 0, '2030-01-01 00:00:00.000', 1, 0, 0, 0, '', @Level, 0, 0, 0, 0, 30, 0, null, '2020-01-01 00:00:00.000')",
+                ("ID", id), ("Name", name), ("Login", login), ("Level", level));
 
         /// <summary>
         /// Local: levels User, Admin, Guest; groups Radiology, Cardio and Neuro with permissions;
@@ -22,7 +22,7 @@ namespace PACSTools.Tests
         /// </summary>
         static ToolRunner Seed(string remoteLevel2 = "Admin")
         {
-            var t = new ToolRunner();
+            var t = new ToolRunner("loc", "rem");
             foreach (string server in new[] { "loc", "rem" })
                 t.Db(server, "DicomWebDB", "insert into DICOMWebConfig values ('Common', 'Version', '7.1.20'); insert into ButtonAssignment values (100, 'View'), (101, 'Edit')");
             t.Db("loc", "DicomWebDB", "insert into UserLevel values (1, 'User', null, null), (2, 'Admin', 'oem2', null), (3, 'Guest', null, null);" +
@@ -30,14 +30,17 @@ namespace PACSTools.Tests
                 "insert into Department (DepartmentID, Department, Description, MaxNumUsers, ReservedLicenses, Priority, ManagedByAD) values " +
                 "(1, 'Radiology', 'Rad', 10, 2, 1, 0), (2, 'Cardio', 'Card', 5, 1, 2, 0), (3, 'Neuro', 'New', 4, 0, 3, 0);" +
                 "insert into DeptAssignment values (1, 100, 1), (2, 101, 3);" +
-                Users + User(1, "Alice A", "alice", 2) + ", " + User(2, "Bob B", "bob", 1) + ";" +
                 "insert into UserDescription (UserID, Title, Email) values (1, 'Dr', 'alice@x'); insert into UserDept values (1, 1), (2, 2); insert into UserHosts values (1, 'ws1'), (1, 'ws2')");
-            t.Db("rem", "DicomWebDB", $"insert into UserLevel values (1, 'User', null, null), (2, '{remoteLevel2}', null, null);" +
+            AddUser(t, "loc", 1, "Alice A", "alice", 2);
+            AddUser(t, "loc", 2, "Bob B", "bob", 1);
+            t.Db("rem", "DicomWebDB", "insert into UserLevel values (1, 'User', null, null), (2, @Level2, null, null);" +
                 "insert into LevelAssignment values (1, 100, 1, 'v', 0), (1, 101, 1, 'v', 0), (2, 100, 1, 'v', 0), (2, 101, 1, 'v', 0);" +
                 "insert into Department (DepartmentID, Department, Description, MaxNumUsers, ReservedLicenses, Priority, ManagedByAD) values (5, 'radiology', 'Rad', 10, 2, 1, 0), (6, 'Neuro', 'Old', 4, 0, 3, 0);" +
                 "insert into DeptAssignment values (5, 101, 1);" +
-                Users + User(7, "Alice Old", "alice", 2) + ", " + User(8, "Carol", "carol", 2) + ";" +
-                "insert into UserDescription (UserID, Title) values (7, 'Mr'), (8, 'Ms'); insert into UserDept values (7, 5), (8, 5); insert into UserHosts values (7, 'ws1'), (7, 'old'), (8, 'c1')");
+                "insert into UserDescription (UserID, Title) values (7, 'Mr'), (8, 'Ms'); insert into UserDept values (7, 5), (8, 5); insert into UserHosts values (7, 'ws1'), (7, 'old'), (8, 'c1')",
+                ("Level2", remoteLevel2));
+            AddUser(t, "rem", 7, "Alice Old", "alice", 2);
+            AddUser(t, "rem", 8, "Carol", "carol", 2);
             return t;
         }
 
@@ -107,10 +110,10 @@ namespace PACSTools.Tests
         [Fact]
         public void ChangeHpRewritesTheUserLevelsOfSystemProtocols()
         {
-            using var t = new ToolRunner();
-            string system = Path.Combine(t.Root, "visage", "hanging-protocols", "system");
+            using var t = new ToolRunner("local");
+            string system = Path.Combine(t.Root, "share", "hanging-protocols", "system");
             Directory.CreateDirectory(system);
-            t.Db(".", "DicomWebDB", $"insert into DicomWebFolders values ('VisageCS', 'VisageLocal', '{t.Root}/visage')");
+            t.Db(".", "DicomWebDB", "insert into DicomWebFolders values ('VisageCS', 'VisageLocal', @Path)", ("Path", Path.Combine(t.Root, "share")));
             File.WriteAllText(Path.Combine(system, "a.xml"), "<HP Name=\"a\" UserLevels=\"1 2 5\"/>");
             File.WriteAllText(Path.Combine(system, "b.xml"), "<HP Name=\"b\" UserLevels=\"3\"/>");
             File.WriteAllText(Path.Combine(system, "c.xml"), "<HP Name=\"c\"/>");

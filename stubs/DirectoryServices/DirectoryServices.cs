@@ -2,27 +2,16 @@
 // FixUserNames calls and hands each search on to an LDAP server through
 // System.DirectoryServices.Protocols: the path LDAP://host:port/<base DN>, a simple bind with the
 // given user and password, a subtree search with the filter as given, the first entry found.
-using System;
 using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
 using System.Net;
 
 namespace System.DirectoryServices
 {
-    [Flags]
+    /// <summary>The bind options of a DirectoryEntry; the stand-in always binds simply.</summary>
     public enum AuthenticationTypes
     {
         None = 0,
-        Secure = 1,
-        Encryption = 2,
-        SecureSocketsLayer = 2,
-        ReadonlyServer = 4,
-        Anonymous = 16,
-        FastBind = 32,
-        Signing = 64,
-        Sealing = 128,
-        Delegation = 256,
-        ServerBind = 512,
     }
 
     public class DirectoryEntry : IDisposable
@@ -57,7 +46,7 @@ namespace System.DirectoryServices
             mEntry = searchRoot;
         }
 
-        public string Filter { get; set; } = "(objectClass=*)";
+        public string Filter { get; set; }
 
         /// <summary>The first entry the subtree search finds, or null.</summary>
         public SearchResult FindOne()
@@ -90,6 +79,6 @@ namespace System.DirectoryServices
 
         public bool Contains(string propertyName) => Values.ContainsKey(propertyName);
 
-        public object[] this[string name] => Values.TryGetValue(name, out object[] values) ? values : new object[0];
+        public object[] this[string name] => Values[name];
     }
 }

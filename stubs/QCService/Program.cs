@@ -1,5 +1,5 @@
 // Stand-in for the QCProcessor's SOAP service wsQC: serves the operation AddJob on
-// http://localhost:8180/ws/wsQC/wsQC.asmx (another prefix may be given as the first argument).
+// http://localhost:8180/ws/wsQC/wsQC.asmx.
 // It checks the job XML (Batch/Job with Action Split, Move or Edit, with Source and Target or
 // Substitutions), answers StatusCode 0 for a well-formed job of a known action and a non-zero
 // StatusCode with an ErrorText otherwise, and prints each job it accepts. It changes no database.
@@ -17,10 +17,10 @@ namespace QCService
     {
         static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/", Service = "http://tempuri.org/", Batch = "DicomWeb";
 
-        static void Main(string[] args)
+        static void Main()
         {
             var listener = new HttpListener();
-            listener.Prefixes.Add(args.Length > 0 ? args[0] : "http://localhost:8180/ws/wsQC/");
+            listener.Prefixes.Add("http://localhost:8180/ws/wsQC/");
             listener.Start();
             Console.WriteLine("QC service stand-in listening on " + listener.Prefixes.First());
             while (true)

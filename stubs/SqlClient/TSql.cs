@@ -1,10 +1,8 @@
 // Part of the SQL Server stand-in: rewrites the T-SQL forms that the tools send into SQLite's
 // dialect, runs the statements, and turns SQLite's values into the .NET types of the columns'
 // declared SQL Server types.
-using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 using Microsoft.Data.Sqlite;
 
@@ -77,7 +75,7 @@ namespace System.Data.SqlClient
 
         static string Unquote(string name) => name.Trim().Trim('[', ']', '"');
 
-        static readonly string[] StatementStarts = { "select", "insert", "update", "delete", "declare", "set", "if", "else", "begin", "end", "create", "drop", "exec" };
+        static readonly string[] StatementStarts = { "select", "insert", "update", "delete", "declare", "set", "if", "else", "begin", "end" };
 
         /// <summary>
         /// The end (exclusive) of the statement that starts at start, in a batch whose statements
@@ -147,28 +145,20 @@ namespace System.Data.SqlClient
         {
             for (int i = 0; i < t.Count; i++)
             {
-                // db.dbo.name, db..name and [db].[dbo].[name]; dbo.name; INFORMATION_SCHEMA.columns.
-                if (t[i].IsName && Next(t, i + 1, ".") && (Next(t, i + 2, ".") || (i + 3 < t.Count && t[i + 2].IsName && t[i + 3].Is("."))))
+                // db.dbo.name and [db].[dbo].[name]; db.INFORMATION_SCHEMA.columns and INFORMATION_SCHEMA.columns.
+                if (t[i].IsName && Next(t, i + 1, ".") && i + 4 < t.Count && t[i + 2].IsName && t[i + 3].Is(".") && t[i + 4].IsName)
                 {
-                    int nameAt = Next(t, i + 2, ".") ? i + 3 : i + 4;
-                    string owner = nameAt == i + 4 ? t[i + 2].Text : "dbo";
-                    if (nameAt < t.Count && t[nameAt].IsName)
-                    {
-                        Token name = t[nameAt];
-                        string schema = connection.SchemaOf(t[i].Text);
-                        t.RemoveRange(i, nameAt - i + 1);
-                        t.InsertRange(i, QualifiedName(schema, owner, name));
-                        continue;
-                    }
+                    Token name = t[i + 4];
+                    string owner = t[i + 2].Text, schema = connection.SchemaOf(t[i].Text);
+                    t.RemoveRange(i, 5);
+                    t.InsertRange(i, QualifiedName(schema, owner, name));
+                    continue;
                 }
-                if (t[i].IsName && Next(t, i + 1, ".") && i + 2 < t.Count && t[i + 2].IsName
-                    && (t[i].Text.Equals("dbo", StringComparison.OrdinalIgnoreCase) || t[i].Text.Equals("INFORMATION_SCHEMA", StringComparison.OrdinalIgnoreCase))
-                    && !(i > 0 && t[i - 1].Is(".")))
+                if (t[i].Is("INFORMATION_SCHEMA") && Next(t, i + 1, ".") && i + 2 < t.Count && t[i + 2].IsName)
                 {
                     Token name = t[i + 2];
-                    string owner = t[i].Text;
                     t.RemoveRange(i, 3);
-                    t.InsertRange(i, QualifiedName("main", owner, name));
+                    t.InsertRange(i, QualifiedName("main", "INFORMATION_SCHEMA", name));
                     continue;
                 }
                 Token tok = t[i];
@@ -190,16 +180,11 @@ namespace System.Data.SqlClient
                     t[i] = new Token(Kind.Word, "last_insert_rowid");
                 else if (tok.Is("current_timestamp"))
                     t[i] = new Token(Kind.Raw, Now);
-                else if (tok.Is("getdate") && Next(t, i + 1, "(") && Next(t, i + 2, ")"))
-                {
-                    t.RemoveRange(i, 3);
-                    t.Insert(i, new Token(Kind.Raw, Now));
-                }
-                else if (tok.Is("clustered") || tok.Is("nonclustered"))
+                else if (tok.Is("clustered"))
                     t.RemoveAt(i--);
                 else if (tok.Is("constraint") && i + 2 < t.Count && t[i + 2].Is("default"))
                     t.RemoveRange(i--, 2);
-                else if ((tok.Is("varchar") || tok.Is("nvarchar") || tok.Is("varbinary")) && Next(t, i + 1, "(") && i + 3 < t.Count && t[i + 2].Is("max"))
+                else if (tok.Is("varchar") && Next(t, i + 1, "(") && i + 3 < t.Count && t[i + 2].Is("max"))
                     t.RemoveRange(i + 1, 3);
                 else if (tok.Is("convert") && Next(t, i + 1, "("))
                     ConvertCall(t, i);
@@ -344,33 +329,21 @@ namespace System.Data.SqlClient
             t.Insert(open + 1, new Token(Kind.Raw, "select group_concat(tsql_xml, '') from ("));
         }
 
-        /// <summary>CONVERT(type, expr[, style]) becomes tsql_convert(expr, 'type', style).</summary>
+        /// <summary>CONVERT(varchar(n), expr, style) becomes tsql_convert(expr, style).</summary>
         static void ConvertCall(List<Token> t, int at)
         {
-            int close = Close(t, at + 1), comma = at + 2, depth = 0;
-            for (; comma < close && !(depth == 0 && t[comma].Is(",")); comma++)
+            int comma = at + 2;
+            for (int depth = 0; !(depth == 0 && t[comma].Is(",")); comma++)
                 depth += t[comma].Is("(") ? 1 : t[comma].Is(")") ? -1 : 0;
-            string type = Render(t.GetRange(at + 2, comma - at - 2));
             t[at] = new Token(Kind.Word, "tsql_convert");
             t.RemoveRange(at + 2, comma - at - 1);
-            close -= comma - at - 1;
-            int style = close;
-            for (int i = at + 2, d = 0; i < close; i++)
-            {
-                d += t[i].Is("(") ? 1 : t[i].Is(")") ? -1 : 0;
-                if (d == 0 && t[i].Is(",")) style = i;
-            }
-            t.InsertRange(style, new[] { new Token(Kind.Op, ","), new Token(Kind.Str, "'" + type + "'") });
         }
 
-        static object Convert(object value, string type, object style)
+        /// <summary>A date in style 112 is yyyyMMdd; any other value or style gives the value as text.</summary>
+        static object Convert(object value, object style)
         {
             if (value == null || value == DBNull.Value) return null;
-            type = type.ToLowerInvariant();
-            if (type.Contains("char"))
-                return style is long code && code == 112 ? ToDateTime(value).ToString("yyyyMMdd") : System.Convert.ToString(value, CultureInfo.InvariantCulture);
-            if (type.StartsWith("date")) return ToDateTime(value).ToString(DateFormat, CultureInfo.InvariantCulture);
-            return System.Convert.ToInt64(value, CultureInfo.InvariantCulture);
+            return style is long code && code == 112 ? ToDateTime(value).ToString("yyyyMMdd") : System.Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         static int Close(List<Token> t, int open)
@@ -528,8 +501,7 @@ namespace System.Data.SqlClient
 
         internal static void RegisterFunctions(SqliteConnection connection)
         {
-            connection.CreateFunction("tsql_convert", (object value, string type) => Convert(value, type, null));
-            connection.CreateFunction("tsql_convert", (object value, string type, object style) => Convert(value, type, style));
+            connection.CreateFunction("tsql_convert", (object value, object style) => Convert(value, style));
         }
 
         /// <summary>The .NET type of a declared SQL Server column type; null when it follows the value.</summary>
@@ -543,13 +515,11 @@ namespace System.Data.SqlClient
             {
                 case "int": return typeof(int);
                 case "bigint": return typeof(long);
-                case "smallint": return typeof(short);
                 case "tinyint": return typeof(byte);
                 case "bit": return typeof(bool);
-                case "datetime": case "datetime2": case "date": case "smalldatetime": return typeof(DateTime);
+                case "datetime": case "datetime2": return typeof(DateTime);
                 case "uniqueidentifier": return typeof(Guid);
-                case "float": return typeof(double);
-                case "char": case "varchar": case "nchar": case "nvarchar": case "ntext": return typeof(string);
+                case "char": case "varchar": case "nvarchar": return typeof(string);
                 default: return null;
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
+
 using ElvaLor.PACS.Tools.MeetingsAndLabels.Model;
 
 namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Database
@@ -32,7 +33,9 @@ namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Database
                     string values = (hardReplace ? "@MeetingKey, " : "") + "@BaseTagName, @BaseTagUserID, @StartDate, @Duration, @Recurrence, @ReccurenceEndDate, @Color" + (remotePost7_1_14 ? ", @Guid, @Timestamp" : "");
                     string insert = "insert into Meeting (" + columns + ") values (" + values + "); select cast(SCOPE_IDENTITY() as int)";
                     if (hardReplace)
+                    {
                         insert = "set identity_insert Meeting on; " + insert.Replace("SCOPE_IDENTITY()", "@MeetingKey") + "; set identity_insert Meeting off";
+                    }
                     key = ReadHelper.Read(db, insert, r => r.GetInt32(0),
                         ("MeetingKey", m.Key), ("BaseTagName", m.BaseTagName), ("BaseTagUserID", m.BaseTagUserID), ("StartDate", m.StartDate), ("Duration", m.Duration),
                         ("Recurrence", m.Recurrence), ("ReccurenceEndDate", m.ReccurenceEndDate), ("Color", m.Color), ("Guid", guid), ("Timestamp", timestamp))[0];
@@ -66,22 +69,28 @@ namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Database
         public static void AddTagAssignments(SqlConnection db, List<TagAssignment> tagAssignments)
         {
             foreach (TagAssignment a in tagAssignments)
+            {
                 ReadHelper.Execute(db, "insert into TagAssignment (StudyKey, TagKey, Creator, CreationDate) values (@StudyKey, @TagKey, @Creator, @CreationDate)",
                     ("StudyKey", a.StudyKey), ("TagKey", a.TagKey), ("Creator", a.Creator), ("CreationDate", a.CreationDate));
+            }
         }
 
         public static void AddTagsOffline(SqlConnection db, List<TagOffline> tagsOffline)
         {
             foreach (TagOffline o in tagsOffline)
+            {
                 ReadHelper.Execute(db, "insert into TagOffline (StudyInstanceUID, TagKey, Creator, CreationDate) values (@StudyInstanceUID, @TagKey, @Creator, @CreationDate)",
                     ("StudyInstanceUID", o.StudyInstanceUID), ("TagKey", o.TagKey), ("Creator", o.Creator), ("CreationDate", o.CreationDate));
+            }
         }
 
         public static void AddUserShares(SqlConnection db, List<UserShare> userShares)
         {
             foreach (UserShare s in userShares)
+            {
                 ReadHelper.Execute(db, "insert into UserShare (KeyType, [Key], Type, ID) values (@KeyType, @Key, @Type, @ID)",
                     ("KeyType", s.KeyType.ToString()), ("Key", s.Key), ("Type", s.Type.ToString()), ("ID", s.ID));
+            }
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+
 using ElvaLor.PACS.Tools.MeetingsAndLabels.Database;
 
 namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Model
@@ -47,12 +48,25 @@ namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Model
             data.StudKeysToUIDs = new Dictionary<int, string>();
             foreach (var study in ReadHelper.Read(db, "select distinct S.StudyKey, S.StudyInstanceUID from Study S join TagAssignment A on A.StudyKey = S.StudyKey",
                 r => new KeyValuePair<int, string>(r.GetInt32(0), r.GetString(1))))
+            {
                 data.StudKeysToUIDs[study.Key] = study.Value;
+            }
             return data;
         }
 
-        static int? NullableInt(SqlDataReader r, int i) => r.IsDBNull(i) ? (int?)null : r.GetInt32(i);
-        static Guid? NullableGuid(SqlDataReader r, int i) => r.IsDBNull(i) ? (Guid?)null : (Guid)r[i];
-        static DateTime? NullableDateTime(SqlDataReader r, int i) => r.IsDBNull(i) ? (DateTime?)null : r.GetDateTime(i);
+        static int? NullableInt(SqlDataReader r, int i)
+        {
+            return r.IsDBNull(i) ? (int?)null : r.GetInt32(i);
+        }
+
+        static Guid? NullableGuid(SqlDataReader r, int i)
+        {
+            return r.IsDBNull(i) ? (Guid?)null : (Guid)r[i];
+        }
+
+        static DateTime? NullableDateTime(SqlDataReader r, int i)
+        {
+            return r.IsDBNull(i) ? (DateTime?)null : r.GetDateTime(i);
+        }
     }
 }

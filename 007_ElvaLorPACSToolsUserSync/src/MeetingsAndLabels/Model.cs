@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data.SqlClient;
 
 namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Model

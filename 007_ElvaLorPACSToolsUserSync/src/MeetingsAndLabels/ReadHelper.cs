@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+
 using ElvaLor.PACS.Tools.UserSync;
 
 namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Database
@@ -29,8 +30,10 @@ namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Database
         {
             var studies = new List<KeyValuePair<int, string>>();
             foreach (string uid in studyInstanceUIDs)
+            {
                 studies.AddRange(Read(db, "select StudyKey, StudyInstanceUID from Study where StudyInstanceUID = @StudyInstanceUID",
                     r => new KeyValuePair<int, string>(r.GetInt32(0), r.GetString(1)), ("StudyInstanceUID", uid)));
+            }
             return studies;
         }
 
@@ -47,11 +50,15 @@ namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Database
             {
                 cmd.CommandType = CommandType.Text;
                 foreach (var (name, value) in parameters)
+                {
                     cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
+                }
                 using (SqlDataReader reader = cmd.ExecuteReader())
                 {
                     while (reader.Read())
+                    {
                         rows.Add(read(reader));
+                    }
                 }
             }
             return rows;
@@ -63,7 +70,9 @@ namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Database
             {
                 cmd.CommandType = CommandType.Text;
                 foreach (var (name, value) in parameters)
+                {
                     cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
+                }
                 return cmd.ExecuteNonQuery();
             }
         }

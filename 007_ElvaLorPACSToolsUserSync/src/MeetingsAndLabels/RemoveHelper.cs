@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
+
 using ElvaLor.PACS.Tools.MeetingsAndLabels.Model;
 
 namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Database
@@ -43,7 +44,9 @@ namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Database
                 {
                     ReadHelper.Execute(db, "delete from TagAssignment where TagKey = @Key", ("Key", t.Key));
                     if (hasTagOffline)
+                    {
                         ReadHelper.Execute(db, "delete from TagOffline where TagKey = @Key", ("Key", t.Key));
+                    }
                     ReadHelper.Execute(db, "delete from UserShare where KeyType = 'T' and [Key] = @Key", ("Key", t.Key));
                     ReadHelper.Execute(db, "delete from Tag where TagKey = @Key", ("Key", t.Key));
                 }
@@ -54,20 +57,26 @@ namespace ElvaLor.PACS.Tools.MeetingsAndLabels.Database
         public static void RemoveFrom(List<TagAssignment> tagAssignments, SqlConnection db)
         {
             foreach (TagAssignment a in tagAssignments)
+            {
                 ReadHelper.Execute(db, "delete from TagAssignment where StudyKey = @StudyKey and TagKey = @TagKey", ("StudyKey", a.StudyKey), ("TagKey", a.TagKey));
+            }
         }
 
         public static void RemoveFrom(List<TagOffline> tagsOffline, SqlConnection db)
         {
             foreach (TagOffline o in tagsOffline)
+            {
                 ReadHelper.Execute(db, "delete from TagOffline where StudyInstanceUID = @StudyInstanceUID and TagKey = @TagKey", ("StudyInstanceUID", o.StudyInstanceUID), ("TagKey", o.TagKey));
+            }
         }
 
         public static void RemoveFrom(List<UserShare> userShares, SqlConnection db)
         {
             foreach (UserShare s in userShares)
+            {
                 ReadHelper.Execute(db, "delete from UserShare where KeyType = @KeyType and [Key] = @Key and Type = @Type and ID = @ID",
                     ("KeyType", s.KeyType.ToString()), ("Key", s.Key), ("Type", s.Type.ToString()), ("ID", s.ID));
+            }
         }
 
         public static void RemoveAllOfflineTagAssignmentsOfMeetings(SqlConnection db)
