@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace PACSTools.Tests
@@ -73,7 +75,12 @@ namespace PACSTools.Tests
                 "('P3', 'I', 'Y', null, 'F', null, 'P3', 'I', 'Y', null, 'F')",
                 "('PX', 'I', 'Y', null, 'F', null, 'P3', 'I', 'Y', null, 'F')",
                 "('P3', 'I', 'Y', null, 'F', 'S20', 'P2', 'I', 'X', null, 'F')");
+            // The tool's clock shows 13 o'clock or later, where a 12-hour hour is 12 off.
+            int offset = 13 - DateTime.UtcNow.Hour;
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Etc/GMT" + (-offset).ToString("+0;-0;+0"));
             var (_, output) = t.Run(Folder, Tool, "--db", "srv");
+            Environment.SetEnvironmentVariable("TZ", zone);
             Assert.Equal("Done.\n", output);
             Assert.Equal("1|1\n2|2\n3|1\n4|3\n5|-10\n6|-11", t.Db("Validation", "select ID, Status from EditPatient"));
             string jobs = mService.Received();
@@ -87,6 +94,11 @@ namespace PACSTools.Tests
             Assert.Contains("<Source><StudyInstanceUID>S31</StudyInstanceUID></Source><Target><PatientID>P9</PatientID><IssuerOfPatientID>I</IssuerOfPatientID>" +
                 "<PatientsName>Z</PatientsName><PatientsSex>F</PatientsSex></Target>", jobs);
             Assert.Equal(3, jobs.Split('\n').Length);
+            foreach (Match stamp in Regex.Matches(jobs, "<Timestamp>(.*?)</Timestamp>"))
+            {
+                DateTime sent = DateTime.ParseExact(stamp.Groups[1].Value, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+                Assert.InRange(DateTime.UtcNow.AddHours(offset) - sent, TimeSpan.Zero, TimeSpan.FromMinutes(2));
+            }
         }
 
         [Fact]

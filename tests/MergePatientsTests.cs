@@ -87,19 +87,31 @@ namespace PACSTools.Tests
             Assert.Equal("UPDATED\nDIFFERENT DOB\nDOB OLD", t.Db("Migration", "select Status from PatientMapping order by OldPatientID"));
         }
 
+        /// <summary>P1's patients differ in birth date; P6's new birth date differs from its old one.</summary>
         [Fact]
-        public void DryRunChangesNothing()
+        public void DryRunChangesNothingAndWritesNoMappingStatus()
         {
             using var t = SeedSamePid();
+            t.Db("DicomWebDB", "insert into Patient (PatientKey, PatientID, IssuerOfPatientID, PatientName, PatientBirthDate) values (6, 'P6', 'I', 'Six', '19800101')");
             t.Db("Migration", "create table PatientMapping (OldIPID varchar(64), OldPatientID varchar(64), NewIPID varchar(64), NewPatientID varchar(64), " +
                 "NewPatientName varchar(324), NewPatientBirthDate datetime, NewPatientSex varchar(16), Status varchar(50));" +
-                "insert into PatientMapping (OldIPID, OldPatientID, NewIPID, NewPatientID) values ('I', 'P1', 'NI', 'NEW1')");
+                "insert into PatientMapping (OldIPID, OldPatientID, NewIPID, NewPatientID, NewPatientBirthDate) values ('I', 'P1', 'NI', 'NEW1', null), ('I', 'P6', 'NI', 'NEW6', '1981-01-01 00:00:00.000')");
             string before = t.Db("DicomWebDB", Patients) + t.Db("DicomWebDB", "select * from Study");
-            var (_, output) = t.Run(Folder, Tool, "--db", "srv", "--fix-missing-pid", "--merge-same-pid", "--use-mapping-table", "--dryrun");
+            var (_, output) = t.Run(Folder, Tool, "--db", "srv", "--fix-missing-pid", "--merge-same-pid", "--use-mapping-table", "--birth-date-must-match", "--dryrun");
             Assert.Contains("Merging patient 3 -> 2.", output);
-            Assert.Contains("Updating patient I:P1 to NI:NEW1", output);
+            Assert.Contains("Birth dates differ (19800101 19810101), did not update patient ID P6 to NEW6.", output);
             Assert.Equal(before, t.Db("DicomWebDB", Patients) + t.Db("DicomWebDB", "select * from Study"));
-            Assert.Equal("", t.Db("Migration", "select Status from PatientMapping"));
+            Assert.Equal("\n", t.Db("Migration", "select Status from PatientMapping"));
+        }
+
+        [Fact]
+        public void UnknownServerIsNotCreatedButReportedAsNotConnected()
+        {
+            using var t = new ToolRunner();
+            var (_, output) = t.Run(Folder, Tool, "--db", "nosuch", "--fix-missing-pid");
+            Assert.StartsWith("Error: Can't connect to server nosuch\nMake sure administrator password is the same on all servers.\n", output);
+            Assert.Contains("System.Data.SqlClient.SqlException", output);
+            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(t.Root, "nosuch")));
         }
     }
 }

@@ -250,7 +250,7 @@ from " + Table + " where coalesce(Status,0) = 0", mDB))
 
                     writer.WriteElementString("Action", "Split");
                     writer.WriteElementString("Sender", "FIXUP00");
-                    writer.WriteElementString("Timestamp", DateTime.Now.ToString("yyyyMMddhhmmss"));
+                    writer.WriteElementString("Timestamp", DateTime.Now.ToString("yyyyMMddHHmmss"));
                     writer.WriteElementString("Login", "Fixup");
 
                     writer.WriteStartElement("Source");
@@ -306,7 +306,7 @@ from " + Table + " where coalesce(Status,0) = 0", mDB))
 
                     writer.WriteElementString("Action", "Edit");
                     writer.WriteElementString("Sender", "FIXUP00");
-                    writer.WriteElementString("Timestamp", DateTime.Now.ToString("yyyyMMddhhmmss"));
+                    writer.WriteElementString("Timestamp", DateTime.Now.ToString("yyyyMMddHHmmss"));
                     writer.WriteElementString("Login", "Fixup");
 
                     writer.WriteStartElement("Source");
@@ -385,7 +385,7 @@ from " + Table + " where coalesce(Status,0) = 0", mDB))
 
                     writer.WriteElementString("Action", "Move");
                     writer.WriteElementString("Sender", "FIXUP00");
-                    writer.WriteElementString("Timestamp", DateTime.Now.ToString("yyyyMMddhhmmss"));
+                    writer.WriteElementString("Timestamp", DateTime.Now.ToString("yyyyMMddHHmmss"));
                     writer.WriteElementString("Login", "Fixup");
 
                     writer.WriteStartElement("Source");

@@ -3,8 +3,8 @@
 // (Microsoft.Data.Sqlite) after TSql.cs has rewritten the T-SQL forms the tools use.
 // A server is a folder under the folder named by the environment variable PACS_SQLSERVER_ROOT
 // (default: <temp>/pacs-sqlserver); a database is the file <Database>.db in it, created when first
-// used and then given its schema from schema/<Database>.sql when that file exists.
-using System;
+// used in an existing server folder and then given its schema from schema/<Database>.sql when
+// that file exists. A server whose folder does not exist can't be connected to, as under SQL Server.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -27,8 +27,8 @@ namespace System.Data.SqlClient
                 if (eq < 0) continue;
                 string key = part.Substring(0, eq).Trim().ToLowerInvariant();
                 string value = part.Substring(eq + 1).Trim();
-                if (key == "server" || key == "data source") DataSource = value;
-                else if (key == "database" || key == "initial catalog") Database = value;
+                if (key == "server") DataSource = value;
+                else if (key == "database") Database = value;
             }
         }
 
@@ -41,7 +41,7 @@ namespace System.Data.SqlClient
             {
                 string root = Environment.GetEnvironmentVariable(RootVariable);
                 if (string.IsNullOrEmpty(root)) root = Path.Combine(Path.GetTempPath(), "pacs-sqlserver");
-                string name = DataSource == "." || DataSource.Equals("(local)", StringComparison.OrdinalIgnoreCase) ? "local" : DataSource;
+                string name = DataSource == "." ? "local" : DataSource;
                 foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
                 return Path.Combine(root, name.Replace('\\', '_'));
             }
@@ -49,7 +49,8 @@ namespace System.Data.SqlClient
 
         public void Open()
         {
-            Directory.CreateDirectory(Folder);
+            if (!Directory.Exists(Folder))
+                throw new SqlException($"Cannot connect to server {DataSource}: the server does not exist.");
             string file = EnsureDatabase(Database);
             Inner = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, DefaultTimeout = 60 }.ToString());
             Inner.Open();
@@ -115,7 +116,12 @@ namespace System.Data.SqlClient
         }
     }
 
-    public sealed class SqlTransaction : IDisposable
+    public sealed class SqlException : Exception
+    {
+        internal SqlException(string message) : base(message) { }
+    }
+
+    public sealed class SqlTransaction
     {
         readonly SqlConnection mConnection;
         internal SqliteTransaction Inner;
@@ -129,27 +135,19 @@ namespace System.Data.SqlClient
         public void Commit()
         {
             Inner.Commit();
-            Dispose();
-        }
-
-        public void Dispose()
-        {
             Inner.Dispose();
-            if (mConnection.ActiveTransaction == this) mConnection.ActiveTransaction = null;
+            mConnection.ActiveTransaction = null;
         }
     }
 
     public sealed class SqlParameter
     {
-        public SqlParameter(string name, SqlDbType type)
+        internal SqlParameter(string name)
         {
             ParameterName = name;
-            SqlDbType = type;
         }
 
-        public string ParameterName { get; set; }
-        public SqlDbType SqlDbType { get; set; }
-        public int Size { get; set; }
+        internal string ParameterName { get; }
         public object Value { get; set; }
     }
 
@@ -157,16 +155,14 @@ namespace System.Data.SqlClient
     {
         public SqlParameter Add(string name, SqlDbType type)
         {
-            var p = new SqlParameter(name, type);
+            var p = new SqlParameter(name);
             Add(p);
             return p;
         }
 
         public SqlParameter Add(string name, SqlDbType type, int size)
         {
-            var p = Add(name, type);
-            p.Size = size;
-            return p;
+            return Add(name, type);
         }
 
         public SqlParameter AddWithValue(string name, object value)
@@ -187,12 +183,12 @@ namespace System.Data.SqlClient
             Connection = connection;
         }
 
-        public SqlCommand(string text, SqlConnection connection, SqlTransaction transaction) : this(text, connection) { Transaction = transaction; }
+        /// <summary>The statements run in the connection's open transaction.</summary>
+        public SqlCommand(string text, SqlConnection connection, SqlTransaction transaction) : this(text, connection) { }
 
         public string CommandText { get; set; }
         public CommandType CommandType { get; set; } = CommandType.Text;
         public SqlConnection Connection { get; set; }
-        public SqlTransaction Transaction { get; set; }
         public int CommandTimeout { get; set; } = 30;
         public SqlParameterCollection Parameters { get; } = new SqlParameterCollection();
 
@@ -262,11 +258,11 @@ namespace System.Data.SqlClient
         public bool Read() => ++mRow < mRows.Count;
         public object this[int i] => GetValue(i);
         public object this[string name] => GetValue(GetOrdinal(name));
-        public object GetValue(int i) => mRows[mRow][i];
+        internal object GetValue(int i) => mRows[mRow][i];
         public bool IsDBNull(int i) => GetValue(i) == DBNull.Value;
         public Type GetFieldType(int i) => mTypes[i];
 
-        public int GetOrdinal(string name)
+        int GetOrdinal(string name)
         {
             int i = Array.FindIndex(mNames, n => n.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (i < 0) throw new IndexOutOfRangeException(name);

@@ -1,5 +1,5 @@
 -- Schema of the PACS database DicomWebDB as far as the tools read and write it (SQL Server stand-in).
--- Text columns compare ignoring case, as under SQL Server's default collation.
+-- Text and uniqueidentifier columns compare ignoring case, as under SQL Server (which compares uniqueidentifiers by value).
 create table Patient (PatientKey int primary key, PatientID varchar(64) collate nocase, IssuerOfPatientID varchar(64) collate nocase, PatientName varchar(324) collate nocase, PatientBirthDate datetime, PatientSex varchar(16) collate nocase, Insertion datetime);
 create table Study (StudyKey integer primary key autoincrement, PatientKey int, StudyInstanceUID varchar(64) collate nocase, StudyDate int, AccessionNumber varchar(16) collate nocase);
 create table Series (SeriesKey int primary key, StudyKey int);
@@ -27,8 +27,8 @@ create table DicomWebFolders (Domain varchar(64) collate nocase, Name varchar(64
 create table ADDomain (ADDomainKey integer primary key autoincrement, DomainName varchar(64) collate nocase, LDAPServer varchar(256) collate nocase, LDAPServiceUser varchar(256) collate nocase, LDAPServicePassword varchar(256) collate nocase, LoginEnabled bit, [Default] bit, AuthenticationMethod tinyint, AuthenticationType int);
 create table UserLevel (LevelNo int primary key, Description varchar(64) collate nocase, OEMPassword varchar(256) collate nocase, LegacyPassword varchar(256) collate nocase);
 create table Department (DepartmentID integer primary key autoincrement, Department varchar(64) collate nocase, Description varchar(256) collate nocase, MaxNumUsers int, ReservedLicenses int, Priority int, ManagedByAD bit, Subspecialty varchar(64) collate nocase, Role varchar(64) collate nocase, Location varchar(64) collate nocase);
-create table Meeting (MeetingKey integer primary key autoincrement, BaseTagName varchar(64) collate nocase, BaseTagUserID int, StartDate datetime, Duration int, Recurrence varchar(256) collate nocase, ReccurenceEndDate datetime, Color int, Guid uniqueidentifier, [Timestamp] datetime);
-create table Tag (TagKey integer primary key autoincrement, TagName varchar(64) collate nocase, UserID int, MeetingKey int, Guid uniqueidentifier, [Timestamp] datetime);
+create table Meeting (MeetingKey integer primary key autoincrement, BaseTagName varchar(64) collate nocase, BaseTagUserID int, StartDate datetime, Duration int, Recurrence varchar(256) collate nocase, ReccurenceEndDate datetime, Color int, Guid uniqueidentifier collate nocase, [Timestamp] datetime);
+create table Tag (TagKey integer primary key autoincrement, TagName varchar(64) collate nocase, UserID int, MeetingKey int, Guid uniqueidentifier collate nocase, [Timestamp] datetime);
 create table TagAssignment (StudyKey int, TagKey int, Creator int, CreationDate datetime);
 create table TagOffline (StudyInstanceUID varchar(64) collate nocase, TagKey int, Creator int, CreationDate datetime);
 create table UserShare (KeyType char(1) collate nocase, [Key] int, Type char(1) collate nocase, ID int);

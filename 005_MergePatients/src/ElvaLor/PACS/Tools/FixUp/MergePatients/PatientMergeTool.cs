@@ -192,7 +192,8 @@ where Status is null", mDB);
 				// conflict, the whole mapping row is marked and nothing is updated.
 				if (!MergeExistingPatients(info))
 				{
-					SetStatus(info, "DOB OLD");
+					if (!DryRun)
+						SetStatus(info, "DOB OLD");
 					continue; // birth dates did not match
 				}
 				
@@ -243,7 +244,8 @@ PatientSex from DicomWebDB.dbo.Patient where IssuerOfPatientID = @IPID and Patie
 				if (BirthDateMustMatch && !string.IsNullOrEmpty(info.OldPatientBirthDate) && !string.IsNullOrEmpty(bDate) && info.OldPatientBirthDate != bDate)
 				{ // birth dates did not match, leave the old patient
 					WriteLine(string.Format("Birth dates differ ({0} {1}), did not update patient ID {2} to {3}.", info.OldPatientBirthDate, bDate, info.OldPatientID, info.NewPatientID));
-					SetStatus(info, "DIFFERENT DOB");
+					if (!DryRun)
+						SetStatus(info, "DIFFERENT DOB");
 					continue;
 				}
 
