@@ -22,7 +22,7 @@ namespace PACSTools.Tests
         public DirectoryServer()
         {
             File.WriteAllText(mLdif, "dn: dc=example,dc=com\nobjectClass: dcObject\nobjectClass: organization\no: Example\ndc: example\n" +
-                Person("jdoe", "jdoe", "John Doe") + Person("same", "same", "Same Name") + Person("corp", "CORP\\jroe", "Jane Roe") +
+                Person("jdoe", "jdoe", "John Doe") + Person("same", "same", "Same Name") + Person("corp", "jroe", "Jane Roe") +
                 Person("abc", "abc", "Wrong Match") + Person("star", "a*", "Star Name"));
             mSlapd = Process.Start(new ProcessStartInfo("bash") { ArgumentList = { System.IO.Path.Combine(ToolRunner.RepoRoot, "stubs", "ldap", "start-slapd.sh"), "38999", mLdif } });
             for (int i = 0; i < 100; i++)

@@ -52,14 +52,15 @@ namespace PACSTools.Tests
             Assert.Equal("13|4", t.Db("DicomWebDB", "select StudyKey, PatientKey from Study where StudyKey = 13"));
         }
 
-        /// <summary>OLD1 has a duplicate and NEW1 exists; OLD2's new birth date differs; OLD3's two patients differ in birth date.</summary>
+        /// <summary>OLD1 has a duplicate and NEW1 exists; OLD2's new birth date differs; OLD3's two patients differ in birth date; OLD4 has no birth date or sex.</summary>
         static ToolRunner SeedMapping() => Seed(
             "(5, 'OLD1', 'OI', 'Old^One', '19800101', 'F', null), (6, 'OLD1', 'OI', 'Old^Dup', '19800101', null, null), (7, 'NEW1', 'NI', 'New^Existing', '19800101', 'F', null), " +
-            "(8, 'OLD2', 'OI', 'Two', '19900101', 'M', null), (9, 'OLD3', 'OI', 'Three', '19500101', 'M', null), (10, 'OLD3', 'OI', 'Three', '19510101', 'M', null)",
+            "(8, 'OLD2', 'OI', 'Two', '19900101', 'M', null), (9, 'OLD3', 'OI', 'Three', '19500101', 'M', null), (10, 'OLD3', 'OI', 'Three', '19510101', 'M', null), " +
+            "(11, 'OLD4', 'OI', 'Four', null, null, null)",
             "(20, 5, 1), (21, 6, 1), (22, 7, 1), (23, 8, 1)");
 
         const string Mappings = "insert into PatientMapping (OldIPID, OldPatientID, NewIPID, NewPatientID, NewPatientName, NewPatientBirthDate, NewPatientSex) values " +
-            "('OI', 'OLD1', 'NI', 'NEW1', 'New^Name', '1980-01-01', 'F'), ('OI', 'OLD2', 'NI', 'NEW2', null, '19910101', null), ('OI', 'OLD3', 'NI', 'NEW3', null, null, null)";
+            "('OI', 'OLD1', 'NI', 'NEW1', 'New^Name', '1980-01-01', 'F'), ('OI', 'OLD2', 'NI', 'NEW2', null, '19910101', null), ('OI', 'OLD3', 'NI', 'NEW3', null, null, null), ('OI', 'OLD4', 'NI', 'NEW4', null, null, null)";
 
         [Fact]
         public void MappingTableIsCreatedThenMergesAndRenamesPatients()
@@ -71,8 +72,8 @@ namespace PACSTools.Tests
             Assert.Contains("Merging patients with old patient ID: 6 -> 5\nMerging patient 7 to 5.\nUpdating patient OI:OLD1 to NI:NEW1", output);
             Assert.Contains("Birth dates differ (19900101 19910101), did not update patient ID OLD2 to NEW2.", output);
             Assert.Contains("Birth dates differ (19510101 19500101), did not merge patient 10 to 9.", output);
-            Assert.Equal("UPDATED\nDIFFERENT DOB\nDOB OLD", t.Db("Migration", "select Status from PatientMapping order by OldPatientID"));
-            Assert.Equal("5|NI|NEW1|New^Existing|19800101|F\n8|OI|OLD2|Two|19900101|M\n9|OI|OLD3|Three|19500101|M\n10|OI|OLD3|Three|19510101|M",
+            Assert.Equal("UPDATED\nDIFFERENT DOB\nDOB OLD\nUPDATED", t.Db("Migration", "select Status from PatientMapping order by OldPatientID"));
+            Assert.Equal("5|NI|NEW1|New^Existing|19800101|F\n8|OI|OLD2|Two|19900101|M\n9|OI|OLD3|Three|19500101|M\n10|OI|OLD3|Three|19510101|M\n11|NI|NEW4|Four||",
                 t.Db("DicomWebDB", "select PatientKey, IssuerOfPatientID, PatientID, PatientName, convert(varchar(50), PatientBirthDate, 112), PatientSex from Patient order by PatientKey"));
             Assert.Equal("5\n5\n5\n8", t.Db("DicomWebDB", "select PatientKey from Study order by StudyKey"));
         }
@@ -84,7 +85,7 @@ namespace PACSTools.Tests
             t.Db("Migration", "create table PatientMapping (OldIPID varchar(64), OldPatientID varchar(64), NewIPID varchar(64), NewPatientID varchar(64), " +
                 "NewPatientName varchar(324), NewPatientBirthDate varchar(10), NewPatientSex varchar(16), Status varchar(50));" + Mappings);
             t.Run(Folder, Tool, "--db", "srv", "--use-mapping-table", "--birth-date-must-match");
-            Assert.Equal("UPDATED\nDIFFERENT DOB\nDOB OLD", t.Db("Migration", "select Status from PatientMapping order by OldPatientID"));
+            Assert.Equal("UPDATED\nDIFFERENT DOB\nDOB OLD\nUPDATED", t.Db("Migration", "select Status from PatientMapping order by OldPatientID"));
         }
 
         /// <summary>P1's patients differ in birth date; P6's new birth date differs from its old one.</summary>

@@ -435,6 +435,8 @@ from " + Table + " where coalesce(Status,0) = 0", mDB))
                 }
                 break;
             }
+            // The call is over, so the channel is released at once, whether it faulted or not.
+            ((System.ServiceModel.ICommunicationObject)client).Abort();
             if(result == null)
             { 
                 WriteLine(string.Format("ERROR ID {0}: {1}", ID, last_error));

@@ -202,9 +202,9 @@ namespace ElvaLor.PACS.Tools.FixUp.FixUserNames
                 using (DirectorySearcher search = new DirectorySearcher(entry))
                 {
                     // The login is escaped so that characters such as '*' or ')' in a stored login
-                    // are matched literally and cannot change the filter. A login with a domain
-                    // prefix is passed as it is, backslash included, and escaped to \5c.
-                    search.Filter = "(&(objectCategory=user)(SAMAccountName=" + EscapeLdapFilterValue(Login) + "))";
+                    // are matched literally and cannot change the filter. The directory holds the
+                    // account name without a domain prefix, so "DOMAIN\" is left out of the search.
+                    search.Filter = "(&(objectCategory=user)(SAMAccountName=" + EscapeLdapFilterValue(Login.Substring(Login.IndexOf('\\') + 1)) + "))";
 
                     SearchResult searchResult = search.FindOne();
 

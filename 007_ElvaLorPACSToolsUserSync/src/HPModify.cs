@@ -29,6 +29,7 @@ namespace ElvaLor.PACS.Tools.UserSync
 			string localServer = ".";
 			mLocalDB = ConnectDB(localServer);
 			GetConfiguration();
+			mLocalDB.Close();
             string visagepath = mVisageLocal + "/hanging-protocols/system";
             WriteLine("Looking for system hanging protocols in directory: " + visagepath);
             try

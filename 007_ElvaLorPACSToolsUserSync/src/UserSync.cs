@@ -1106,6 +1106,7 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 			}
 
 			WriteLine("Adding group '" + group.mDepartment + "'.");
+			mChanged = true;
 
 			if (configuration.dryrun)
 			{
@@ -1471,6 +1472,7 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 			foreach (var h in toAdd)
 			{
 				WriteLine("Adding restricted host '" + h + "' for User '" + remoteLogin + "'.");
+				mChanged = true;
 				using (SqlCommand cmd = new SqlCommand(insertCmdText, db))
 				{
 					cmd.CommandType = CommandType.Text;
@@ -1490,6 +1492,7 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 			foreach (var h in toRemove)
 			{
 				WriteLine("Remove restricted host '" + h + "' for User '" + remoteLogin + "'.");
+				mChanged = true;
 				using (SqlCommand cmd = new SqlCommand(deleteCmdText, db))
 				{
 					cmd.CommandType = CommandType.Text;
@@ -1519,6 +1522,7 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 				}
 
 				WriteLine("Set user reference of User '" + remoteLogin + "' with Group '" + group + "'.");
+				mChanged = true;
 				using (SqlCommand cmd = new SqlCommand(
 					"DECLARE @DepID int " +
 					"SET @DepID = (SELECT Department.DepartmentID FROM Department WHERE Department.Department = @Department) " +

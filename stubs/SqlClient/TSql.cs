@@ -377,6 +377,7 @@ namespace System.Data.SqlClient
             foreach (SqlParameter p in parameters)
             {
                 string key = "@" + p.ParameterName.TrimStart('@').ToLowerInvariant();
+                if (p.Value == null) throw new SqlException($"The parameterized query expects the parameter '{key}', which was not supplied.");
                 if (!batch.Values.ContainsKey(key)) batch.Values[key] = ToSqlite(p.Value);
             }
             try
@@ -490,7 +491,6 @@ namespace System.Data.SqlClient
         {
             switch (value)
             {
-                case null: return DBNull.Value;
                 case DateTime d: return d.ToString(DateFormat, CultureInfo.InvariantCulture);
                 case bool b: return b ? 1 : 0;
                 case Guid g: return g.ToString().ToUpperInvariant();

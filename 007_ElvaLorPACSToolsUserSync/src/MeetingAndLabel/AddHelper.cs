@@ -339,17 +339,16 @@ namespace ElvaLor.PACS.Tools.UserSync.MeetingAndLabel
         {
             var remoteStudyUIDToKey = remoteStudyKeyToUID.ToDictionary(e => e.Value, e => e.Key);
             
-            // Distinct runs over whole triples that include the assignment, so two remote
-            // assignments with the same study UID and tag key are both kept. ToDictionary would
-            // then throw. remoteStudyKeyToUID is indexed directly, so a remote assignment whose
-            // study key is not mapped throws KeyNotFoundException.
+            // Of several remote assignments with the same study UID and tag key only the first is
+            // kept, so ToDictionary does not throw. remoteStudyKeyToUID is indexed directly, so a
+            // remote assignment whose study key is not mapped throws KeyNotFoundException.
             Dictionary<(string studyUID, int tagKey), TagAssignment> remoteTagAssignmentsHashMap = 
                 remoteTagAssignments
                     .Where( remoteTagAssignment => remoteUserIdToLogin.ContainsKey(remoteTagAssignment.Creator) )
                     .Select( remoteTagAssignment => (studyUID: remoteStudyKeyToUID[remoteTagAssignment.StudyKey], 
                                                       tagKey: remoteTagAssignment.TagKey,
                                                         remoteTagAssignment))
-                    .Distinct()
+                    .DistinctBy( remoteTagAssignment => (remoteTagAssignment.studyUID, remoteTagAssignment.tagKey) )
                     .ToDictionary( remoteTagAssignment => (remoteTagAssignment.studyUID, remoteTagAssignment.tagKey), 
                                    remoteTagAssignment => remoteTagAssignment.remoteTagAssignment );
             

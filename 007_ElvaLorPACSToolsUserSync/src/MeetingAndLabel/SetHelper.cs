@@ -207,9 +207,8 @@ namespace ElvaLor.PACS.Tools.UserSync.MeetingAndLabel
             if (sourceTagKeyToTargetTagKey == null) throw new ArgumentNullException(nameof(sourceTagKeyToTargetTagKey));
 
             IDictionary<int, int> sourceToTargetStudyKeys = MappingHelper.MapStudyKeys(sourceStudyKeyToUID, targetStudyKeyToUID);
-            // Distinct runs over whole tuples, including the assignment object. Two different
-            // target rows with the same study UID and tag key therefore both survive and make
-            // ToDictionary throw.
+            // Of several target rows with the same study UID and tag key only the first is kept,
+            // so ToDictionary does not throw.
             Dictionary<(string, int), TagAssignment> targetTagAssignmentsHashMap = target
                 .Where(targetTagAssignment => targetUserIdToLogin.ContainsKey(targetTagAssignment.Creator))
                 .Select(
@@ -219,7 +218,7 @@ namespace ElvaLor.PACS.Tools.UserSync.MeetingAndLabel
                         TagAssignment: targetTagAssignment
                     )
                 )
-                .Distinct()
+                .DistinctBy(targetTagAssignment => (targetTagAssignment.StudyInstanceUID, targetTagAssignment.TagKey))
                 .ToDictionary(
                     targetTagAssignment => (targetTagAssignment.StudyInstanceUID, targetTagAssignment.TagKey), 
                     targetTagAssignment => targetTagAssignment.TagAssignment);

@@ -248,6 +248,7 @@ namespace ElvaLor.PACS.Tools.FixUp.AutoRouting
                     sc.CommandType = CommandType.Text;
                     SqlDataReader dr = sc.ExecuteReader();
                     if (!dr.Read()) {
+                        dr.Close();
                         break; // All studies handled.
                     }
                     studyKey = dr.GetInt32(0);
@@ -314,6 +315,7 @@ namespace ElvaLor.PACS.Tools.FixUp.AutoRouting
                 return;
             }
             doRun();
+            mDB.Close();
 
             WriteLine("Done.");
         }

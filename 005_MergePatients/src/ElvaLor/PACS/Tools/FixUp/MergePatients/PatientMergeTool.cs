@@ -278,9 +278,9 @@ PatientSex from DicomWebDB.dbo.Patient where IssuerOfPatientID = @IPID and Patie
 					cmd.CommandType = CommandType.Text;
 					cmd.Parameters.AddWithValue("IPID", info.NewIPID);
 					cmd.Parameters.AddWithValue("PatientID", info.NewPatientID);
-					cmd.Parameters.AddWithValue("PatientName", pName);
-					cmd.Parameters.AddWithValue("PatientBirthDate", bDate);
-					cmd.Parameters.AddWithValue("PatientSex", pSex);
+					cmd.Parameters.AddWithValue("PatientName", (object)pName ?? DBNull.Value);
+					cmd.Parameters.AddWithValue("PatientBirthDate", (object)bDate ?? DBNull.Value);
+					cmd.Parameters.AddWithValue("PatientSex", (object)pSex ?? DBNull.Value);
 					cmd.Parameters.AddWithValue("PatientKey", info.PatientKey);
 					cmd.ExecuteNonQuery();
 
