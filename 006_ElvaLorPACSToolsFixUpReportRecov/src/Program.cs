@@ -14,8 +14,8 @@ namespace ElvaLor.PACS.Tools.FixUp.ReportRecovery
             try
             {
                 // A stop date of -1 means a single day, the start date.
-                ReportRecovery revss = new ReportRecovery(db) {StartDate = startDate, StopDate = stopDate == -1 ? startDate : stopDate, mDryRun = dryrun};
-                revss.run();
+                ReportRecovery recovery = new ReportRecovery(db) {StartDate = startDate, StopDate = stopDate == -1 ? startDate : stopDate, mDryRun = dryrun};
+                recovery.run();
             }
             catch (Exception exception)
             {

@@ -289,14 +289,14 @@ namespace ElvaLor.PACS.Tools.FixUp.AutoRouting
         void CheckRoutingObjectTable() {
             using (SqlCommand sc = new SqlCommand("SELECT 1 FROM DicomWebDB.INFORMATION_SCHEMA.columns WHERE TABLE_NAME = 'RoutingObject' AND COLUMN_NAME = 'PartnerID'", mDB)) {
                 sc.CommandType = CommandType.Text;
-                object foo = sc.ExecuteScalar();
-                mHasPartnerIDColumn = foo != null;
+                object result = sc.ExecuteScalar();
+                mHasPartnerIDColumn = result != null;
             }
             if (!mHasPartnerIDColumn) {
                 using (SqlCommand sc = new SqlCommand("SELECT 1 FROM DicomWebDB.INFORMATION_SCHEMA.columns WHERE TABLE_NAME = 'RoutingObject' AND COLUMN_NAME = 'Modified'", mDB)) {
                     sc.CommandType = CommandType.Text;
-                    object foo = sc.ExecuteScalar();
-                    mHasModifiedColumn = foo != null;
+                    object result = sc.ExecuteScalar();
+                    mHasModifiedColumn = result != null;
                 }
             }
         }
