@@ -40,20 +40,19 @@ namespace ElvaLor.PACS.Tools.UserSync
             Configuration configuration = Configuration.ParseCommandLineArguments(args);
             if (configuration != null)
             {
-                Configuration c = configuration;
                 // Hanging-protocol mode runs without servers; sync mode needs at least one.
-                if (!c.changehp&&c.servers.Count < 1)
+                if (!configuration.changehp&&configuration.servers.Count < 1)
                 {
                     Console.WriteLine("Servers not defined.");
                     PrintUsage();
                 }
                 else
                 {
-                    UserSync userSync = new UserSync(c);
+                    UserSync userSync = new UserSync(configuration);
 
                     try
                     {
-                        if (!c.changehp)
+                        if (!configuration.changehp)
                         {
                             // User data is pushed before labels and meetings are synced.
                             userSync.PushUserData();
@@ -66,7 +65,7 @@ namespace ElvaLor.PACS.Tools.UserSync
                         }
                         else
                         {
-                            HPModify hpModify = new HPModify(c);
+                            HPModify hpModify = new HPModify(configuration);
                             hpModify.ChangeProtocols();
                         }
 					}

@@ -1749,13 +1749,13 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 			using (var cmd = new SqlCommand("select [Value] from [DICOMWebConfig] where [Domain] = 'Common' and [Name] = 'Version'", db))
 			{
 				var result = cmd.ExecuteScalar();
-				if (result == null || result == DBNull.Value) return (int?)null;
+				if (result == null || result == DBNull.Value) return null;
 
 				var elems = result.ToString().Split('.', StringSplitOptions.RemoveEmptyEntries);
-				if (elems.Length != 4) return (int?)null;
-				if (!int.TryParse(elems[0], out var major)) return (int?)null;
-				if (!int.TryParse(elems[1], out var minor)) return (int?)null;
-				if (!int.TryParse(elems[2], out var build)) return (int?)null;
+				if (elems.Length != 4) return null;
+				if (!int.TryParse(elems[0], out var major)) return null;
+				if (!int.TryParse(elems[1], out var minor)) return null;
+				if (!int.TryParse(elems[2], out var build)) return null;
 
 				return major * 1000000 + minor * 1000 + build;
 			}

@@ -443,8 +443,8 @@ group by P.PatientKey, PatientName, PatientBirthDate, PatientSex, P.Insertion";
 				{
 					var patientKey = (int)reader[0];
 					var patientName = reader.IsDBNull(1) ? string.Empty : reader[1].ToString();
-					var patientBirthDate = reader.IsDBNull(2) ? (string)null : reader[2].ToString();
-					var patientSex = reader.IsDBNull(3) ? (string)null : reader[3].ToString();
+					var patientBirthDate = reader.IsDBNull(2) ? null : reader[2].ToString();
+					var patientSex = reader.IsDBNull(3) ? null : reader[3].ToString();
 					var insertTime = (DateTime)reader[4];
 					// Uses StudyDate as an int; a value like 20190315 fits below 10^8, so nameTs
 					// orders first by study count and then by the latest study.
