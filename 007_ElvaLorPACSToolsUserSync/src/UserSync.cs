@@ -1558,9 +1558,9 @@ INSERT INTO DicomWebDB.dbo.LevelAssignment ([LevelNo] ,[FunktionId] ,[Flags] ,[V
 			// First pass: groups whose names differ only in case are renamed on the remote, so
 			// that the exact-name lookup below finds them. The renamed group is added to
 			// remoteGroups with the local data, so the update that follows sees no difference.
-			var mLocalGroupsUpperCaseDict = mLocalGroups.ToDictionary(e => e.Key.ToUpperInvariant(), e => e.Value);
+			var localGroupsUpperCaseDict = mLocalGroups.ToDictionary(e => e.Key.ToUpperInvariant(), e => e.Value);
 			var remoteGroupsUpperCaseDict = remoteGroups.ToDictionary(e => e.Key.ToUpperInvariant(), e => e.Value);
-			foreach (var localGroupCase in mLocalGroupsUpperCaseDict)
+			foreach (var localGroupCase in localGroupsUpperCaseDict)
 			{
 				if(remoteGroupsUpperCaseDict.ContainsKey(localGroupCase.Key)
 				&& localGroupCase.Value.mDepartment != remoteGroupsUpperCaseDict[localGroupCase.Key].mDepartment)

@@ -191,9 +191,10 @@ namespace ElvaLor.PACS.Tools.UserSync.MeetingAndLabel
                             : remoteTag
                         ).ToList();
                     remote.UserShares.RemoveAll(remoteUserShare => remoteUserShare.KeyType == 'M' && removedMeetingsDictionary.ContainsKey(remoteUserShare.Key));
-                    // The argument order here is remote-then-local, the reverse of most calls. The
-                    // result is passed on only to DetermineUserSharesToRemove.
-                    IDictionary<int, int> localToRemoteMeetingKeyMapping = MappingHelper.MapKeys(
+                    // The argument order here is remote-then-local, the reverse of most calls, so
+                    // the map goes from remote to local keys. It is passed on only to
+                    // DetermineUserSharesToRemove.
+                    IDictionary<int, int> remoteToLocalMeetingKeyMapping = MappingHelper.MapKeys(
                         remote.Meetings, local.Meetings, local.IsPost7_1_14, remote.IsPost7_1_14, remoteUserKeysToLoginMap, localUserKeysToLoginMap);
                     var removedTagsDictionary = ElvaLor.PACS.Tools.MeetingsAndLabels.Database.RemoveHelper.RemoveFrom(RemoveHelper.DetermineRemoteTagsToRemoveFrom(local.Tags, remote.Tags, local.IsPost7_1_14, remote.IsPost7_1_14, localUserKeysToLoginMap, remoteUserKeysToLoginMap), remoteDatabase, configuration.dryrun)
                         .ToDictionary(tag => tag.Key, tag => tag);
@@ -206,10 +207,10 @@ namespace ElvaLor.PACS.Tools.UserSync.MeetingAndLabel
 
                     // This mapping is built from the remote tags that remain, so assignments
                     // pointing at deleted tags cannot be matched.
-                    Dictionary<int, int> localToRemoteTagKeyMapping = MappingHelper.MapTagKeys(remote.Tags, local.Tags, remoteUserKeysToLoginMap, localUserKeysToLoginMap);
+                    Dictionary<int, int> remoteToLocalTagKeyMapping = MappingHelper.MapTagKeys(remote.Tags, local.Tags, remoteUserKeysToLoginMap, localUserKeysToLoginMap);
 
                     // remove tags assignments gotten removed locally
-                    var remoteTagAssignmentsToRemove = RemoveHelper.DetermineTagAssignmentsToRemove(local.TagAssignments, local.OfflineTagAssignments, remote.TagAssignments, localUserKeysToLoginMap, remoteUserKeysToLoginMap, localStudyKeyToUID, remoteStudyKeyToUID, localToRemoteTagKeyMapping).ToList();
+                    var remoteTagAssignmentsToRemove = RemoveHelper.DetermineTagAssignmentsToRemove(local.TagAssignments, local.OfflineTagAssignments, remote.TagAssignments, localUserKeysToLoginMap, remoteUserKeysToLoginMap, localStudyKeyToUID, remoteStudyKeyToUID, remoteToLocalTagKeyMapping).ToList();
                     Console.WriteLine("Found " + remoteTagAssignmentsToRemove.Count + " Tags Assignments on " + serverInfo.Server + " to remove.");
                     if(!configuration.dryrun)
                         ElvaLor.PACS.Tools.MeetingsAndLabels.Database.RemoveHelper.RemoveFrom(remoteTagAssignmentsToRemove, remoteDatabase);
@@ -220,7 +221,7 @@ namespace ElvaLor.PACS.Tools.UserSync.MeetingAndLabel
                     if(remote.IsPost7_1_14d)
                     {
                         // remove tags offline gotten removed locally
-                        var remoteTagsOfflineToRemove = RemoveHelper.DetermineTagsOfflineToRemove(local.TagAssignments, local.OfflineTagAssignments, remote.OfflineTagAssignments, localUserKeysToLoginMap, remoteUserKeysToLoginMap, localStudyKeyToUID, remoteStudyKeyToUID, localToRemoteTagKeyMapping).ToList();
+                        var remoteTagsOfflineToRemove = RemoveHelper.DetermineTagsOfflineToRemove(local.TagAssignments, local.OfflineTagAssignments, remote.OfflineTagAssignments, localUserKeysToLoginMap, remoteUserKeysToLoginMap, localStudyKeyToUID, remoteStudyKeyToUID, remoteToLocalTagKeyMapping).ToList();
                         Console.WriteLine("Found " + remoteTagsOfflineToRemove.Count + " Tags Offline on " + serverInfo.Server + " to remove.");
                         if(!configuration.dryrun)
                             ElvaLor.PACS.Tools.MeetingsAndLabels.Database.RemoveHelper.RemoveFrom(remoteTagsOfflineToRemove, remoteDatabase);
@@ -228,7 +229,7 @@ namespace ElvaLor.PACS.Tools.UserSync.MeetingAndLabel
                     }
 
                     // remove user shares gotten removed locally
-                    var remoteUserSharesToRemove = RemoveHelper.DetermineUserSharesToRemove(local.UserShares, remote.UserShares, localUserKeysToLoginMap, remoteUserKeysToLoginMap, localDepartmentKeysToNameMap, remoteDepartmentKeysToNameMap, localToRemoteTagKeyMapping, localToRemoteMeetingKeyMapping).ToList();
+                    var remoteUserSharesToRemove = RemoveHelper.DetermineUserSharesToRemove(local.UserShares, remote.UserShares, localUserKeysToLoginMap, remoteUserKeysToLoginMap, localDepartmentKeysToNameMap, remoteDepartmentKeysToNameMap, remoteToLocalTagKeyMapping, remoteToLocalMeetingKeyMapping).ToList();
                     Console.WriteLine("Found " + remoteUserSharesToRemove.Count + " User Shares on " + serverInfo.Server + " to remove");
                     if(!configuration.dryrun)
                         ElvaLor.PACS.Tools.MeetingsAndLabels.Database.RemoveHelper.RemoveFrom(remoteUserSharesToRemove, remoteDatabase);
