@@ -5,12 +5,13 @@ using System.Diagnostics.CodeAnalysis;
 namespace ElvaLor.PACS.Tools.UserSync
 {
    /// <summary>
-   /// Treats two user/department tuples as equal when all four fields match ignoring letter case,
-   /// so sets and lookups keep one entry per such group.
+   /// Treats two mappings of a directory group to a department as equal when server, domain,
+   /// group and department all match ignoring letter case, so sets and lookups keep one entry per
+   /// such group.
    /// </summary>
-   internal class DepartmentTupleComparer : IEqualityComparer<(string UserName, string LastName, string FirstName, string DepartmentCode)>
+   internal class DepartmentTupleComparer : IEqualityComparer<(string ServerName, string DomainName, string ADGroup, string DepartmentName)>
    {
-      public bool Equals([AllowNull] (string UserName, string LastName, string FirstName, string DepartmentCode) x, [AllowNull] (string UserName, string LastName, string FirstName, string DepartmentCode) y)
+      public bool Equals([AllowNull] (string ServerName, string DomainName, string ADGroup, string DepartmentName) x, [AllowNull] (string ServerName, string DomainName, string ADGroup, string DepartmentName) y)
       {
          if (ReferenceEquals(x, y))
          {
@@ -18,22 +19,22 @@ namespace ElvaLor.PACS.Tools.UserSync
          }
 
          // Every field must be non-null, because Equals is called on each field of x.
-         return x.UserName.Equals(y.UserName, StringComparison.OrdinalIgnoreCase)
-            && x.LastName.Equals(y.LastName, StringComparison.OrdinalIgnoreCase)
-            && x.FirstName.Equals(y.FirstName, StringComparison.OrdinalIgnoreCase)
-            && x.DepartmentCode.Equals(y.DepartmentCode, StringComparison.OrdinalIgnoreCase);
+         return x.ServerName.Equals(y.ServerName, StringComparison.OrdinalIgnoreCase)
+            && x.DomainName.Equals(y.DomainName, StringComparison.OrdinalIgnoreCase)
+            && x.ADGroup.Equals(y.ADGroup, StringComparison.OrdinalIgnoreCase)
+            && x.DepartmentName.Equals(y.DepartmentName, StringComparison.OrdinalIgnoreCase);
       }
 
       /// <summary>
       /// Lower-casing each field first lets tuples that differ only in case, which Equals treats as
       /// equal, produce the same hash.
       /// </summary>
-      public int GetHashCode([DisallowNull] (string UserName, string LastName, string FirstName, string DepartmentCode) obj)
+      public int GetHashCode([DisallowNull] (string ServerName, string DomainName, string ADGroup, string DepartmentName) obj)
       {
-         return obj.UserName.ToLowerInvariant().GetHashCode() ^
-            obj.LastName.ToLowerInvariant().GetHashCode() ^
-            obj.FirstName.ToLowerInvariant().GetHashCode() ^
-            obj.DepartmentCode.ToLowerInvariant().GetHashCode();
+         return obj.ServerName.ToLowerInvariant().GetHashCode() ^
+            obj.DomainName.ToLowerInvariant().GetHashCode() ^
+            obj.ADGroup.ToLowerInvariant().GetHashCode() ^
+            obj.DepartmentName.ToLowerInvariant().GetHashCode();
       }
    }
 }

@@ -5,12 +5,13 @@ using System.Diagnostics.CodeAnalysis;
 namespace ElvaLor.PACS.Tools.UserSync
 {
    /// <summary>
-   /// Treats two user/linked-account tuples as equal when user, linked user, database and server
-   /// all match ignoring case, so hashed collections hold one entry for each such group.
+   /// Treats two mappings of a directory group to a template user as equal when server, domain,
+   /// group and user all match ignoring case, so hashed collections hold one entry for each such
+   /// group.
    /// </summary>
-   internal class TemplateUserTupleComparer : IEqualityComparer<(string UserName, string FusionUserName, string VisageDBName, string VisageServerAddress)>
+   internal class TemplateUserTupleComparer : IEqualityComparer<(string ServerName, string DomainName, string ADGroup, string UserName)>
    {
-      public bool Equals([AllowNull] (string UserName, string FusionUserName, string VisageDBName, string VisageServerAddress) x, [AllowNull] (string UserName, string FusionUserName, string VisageDBName, string VisageServerAddress) y)
+      public bool Equals([AllowNull] (string ServerName, string DomainName, string ADGroup, string UserName) x, [AllowNull] (string ServerName, string DomainName, string ADGroup, string UserName) y)
       {
          if (ReferenceEquals(x, y))
          {
@@ -19,22 +20,22 @@ namespace ElvaLor.PACS.Tools.UserSync
 
          // All four fields of x must be non-null, because their Equals methods are called
          // directly.
-         return x.UserName.Equals(y.UserName, StringComparison.OrdinalIgnoreCase)
-            && x.FusionUserName.Equals(y.FusionUserName, StringComparison.OrdinalIgnoreCase)
-            && x.VisageDBName.Equals(y.VisageDBName, StringComparison.OrdinalIgnoreCase)
-            && x.VisageServerAddress.Equals(y.VisageServerAddress, StringComparison.OrdinalIgnoreCase);
+         return x.ServerName.Equals(y.ServerName, StringComparison.OrdinalIgnoreCase)
+            && x.DomainName.Equals(y.DomainName, StringComparison.OrdinalIgnoreCase)
+            && x.ADGroup.Equals(y.ADGroup, StringComparison.OrdinalIgnoreCase)
+            && x.UserName.Equals(y.UserName, StringComparison.OrdinalIgnoreCase);
       }
 
       /// <summary>
       /// Each field is lower-cased before hashing, so tuples that differ only in case, which Equals
       /// treats as equal, produce the same hash.
       /// </summary>
-      public int GetHashCode([DisallowNull] (string UserName, string FusionUserName, string VisageDBName, string VisageServerAddress) obj)
+      public int GetHashCode([DisallowNull] (string ServerName, string DomainName, string ADGroup, string UserName) obj)
       {
-         return obj.UserName.ToLowerInvariant().GetHashCode() ^
-            obj.FusionUserName.ToLowerInvariant().GetHashCode() ^
-            obj.VisageDBName.ToLowerInvariant().GetHashCode() ^
-            obj.VisageServerAddress.ToLowerInvariant().GetHashCode();
+         return obj.ServerName.ToLowerInvariant().GetHashCode() ^
+            obj.DomainName.ToLowerInvariant().GetHashCode() ^
+            obj.ADGroup.ToLowerInvariant().GetHashCode() ^
+            obj.UserName.ToLowerInvariant().GetHashCode();
       }
    }
 }
